@@ -1,0 +1,278 @@
+using Logger;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BluetoothLibrary.DTO;
+using BluetoothLibrary.Utils;
+using Utils;
+
+namespace BluetoothLibrary.Service
+{
+    public class DeviceInfoService
+	{
+        #region Device Info
+
+        /// <summary>
+        /// Skips the first two payload bytes and decodes the rest as text.
+        /// </summary>
+        public static string ProcessDeviceInformtion(byte[] payLoad)
+        {
+            var modelNameStream = new MemoryStream(payLoad);
+            modelNameStream.Position = 2;
+            var reader = new StreamReader(modelNameStream);
+            return reader.ReadToEnd();
+        }
+
+        #endregion
+
+        #region  Printer Support Info
+
+        /// <summary>
+        /// Payloads of 8 bytes or fewer are ignored. Byte 1 holds film count in bits 0-3, operation
+        /// flag in bit 1, battery in bits 4-6 and charging in bit 7. Byte 2 holds back cover in bit
+        /// 0 and operation info in bits 4-7. Byte 3 is the exit result, byte 4 the print time, and
+        /// bytes 5-8 the big-endian error kind.
+        /// </summary>
+        public static void ProcessPrinterSupportInformation(byte[] payLoad)
+        {
+            try
+            {
+                if (payLoad.Length > 7)
+                {
+                    var zero = payLoad[1];
+                    var one = payLoad[2];
+                    // Film count shares byte 1 with bit 1, so the operation flag also shows up in
+                    // this value.
+                    int filmRemainingCount = (zero & 0x0f);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.FilmRemaining = filmRemainingCount;
+
+                    //3 bit battery left          
+                    int batteryRemainingCount = ((zero & (7 << 4)) >> 4);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.BatteryRemaining = batteryRemainingCount;
+
+                    //IsCharging
+                    bool isCharging = IsnKthBitSet(zero, 7);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.ChargeFlg = isCharging;
+
+                    // BackCover State
+                    bool backCoverState = IsnKthBitSet(one, 0);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.BackCoverState = backCoverState;
+
+                    //Printer Operation Info
+                    bool printerOperationFlg = IsnKthBitSet(zero, 1);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterOperationFlg = printerOperationFlg;
+
+                    int printerOperationInfo = (one & (15 << 4)) >> 4;
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterOperationInfo = printerOperationInfo;
+
+                    //Printer Exit Result
+                    byte printerExitResult = payLoad[3];
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterExitResult = printerExitResult;
+
+                    // printer Error Kind
+                    byte[] byt_PrinterErrValue = new byte[4];
+                    MemoryStream stream_PrintRes = new MemoryStream(payLoad.ToArray());
+                    int bytePos = 5;
+                    stream_PrintRes.Position = bytePos;
+                    // With exactly 8 bytes the read stops short and the error kind is built from
+                    // the three bytes that exist plus zero.
+                    stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
+                    int ErrVal = byt_PrinterErrValue.GetInt(0);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterErrorKind = ErrVal;
+
+                    //Print Time
+                    byte printTime = payLoad[4];
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrintTime = printTime;
+                }
+            }
+            catch (Exception ex)
+            {
+                RalvaVo.Error(ex.Message, nameof(ProcessPrinterSupportInformation));
+            }
+        }
+        /// <summary>
+        /// True when bit k of n is set; bit 7 of 0x80 gives true.
+        /// </summary>
+        private static bool IsnKthBitSet(int n, int k)
+        {
+            return (n & (1 << k)) >= 1;
+        }
+
+        #endregion
+
+        #region Process Image Support Info
+
+        /// <summary>
+        /// Layout: bytes 1-2 width and 3-4 height, both big-endian, byte 5 picture type, byte 6
+        /// option, and bytes 7-10 size, big-endian. Exceptions from short payloads are logged, and
+        /// fields already assigned keep their old values.
+        /// </summary>
+        internal static void ProcessImageInformation(List<byte> payLoad)
+        {
+            try
+            {
+                // Get bytes from List<byte>
+                var bytes = payLoad.ToArray();
+
+                // Initial position = 0 
+                int position = 0;
+                byte[] widthbytes = new byte[2] { bytes[1], bytes[2] };
+                byte[] heightBytes = new byte[2] { bytes[3], bytes[4] };
+                //4 bytes for size
+                var byteArray = new byte[4];
+                // Position of byte stream starts from 7th position
+                MemoryStream stream = new MemoryStream(bytes) { Position = 7 };
+                stream.Read(byteArray, 0, byteArray.Length);
+                int width = StreamHelper.GetShort(widthbytes, position);
+                int height = StreamHelper.GetShort(heightBytes, position);
+                byte picType = bytes[5];
+                byte picOption = bytes[6];
+                int size = StreamHelper.GetInt(byteArray, position);
+                // Set the object value
+                StateManager.bluetoothDeviceDto.ImageInfo.Width = width;
+                StateManager.bluetoothDeviceDto.ImageInfo.Height = height;
+                StateManager.bluetoothDeviceDto.ImageInfo.PicType = picType;
+                StateManager.bluetoothDeviceDto.ImageInfo.PicOption = picOption;
+                StateManager.bluetoothDeviceDto.ImageInfo.Size = size;
+                stream.Dispose();
+            }
+            catch (Exception ex)
+            {
+                RalvaVo.Error(ex.Message, nameof(ProcessImageInformation));
+            }
+        }
+        #endregion
+
+        #region Function Version Info
+        /// <summary>
+        /// Byte 0 bit 0 is the print-function flag; bytes 1-4 hold the versions of four information
+        /// types.
+        /// </summary>
+        public static void ProcessSupportInfo(List<byte> response)
+        {
+            try
+            {
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.IsPrintFunctionAvailable = (response[0] & 0x01) == 0x01 ? true : false;
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.DeviceInfoVersion = response[1];
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.SupportImageInfoVersion = response[2];
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.BatteryInfoVersion = response[3];
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.PrinterFunctionInfoVersion = response[4];
+            }
+            catch (Exception ex)
+            {
+                RalvaVo.Error(ex.Message, nameof(ProcessSupportInfo));
+            }
+        }
+        #endregion
+
+        #region Version Check
+
+        /// <summary>
+        /// Compares the device firmware revision against the known list. An exact match or any
+        /// value inside the list's range passes. A lower value asks for a firmware update, and a
+        /// higher value asks for a driver update.
+        /// </summary>
+        public static VersionCheckResult CheckVersionInfoAsync()
+        {
+            try
+            {
+                VersionCheckResult versionCheckResult = VersionCheckResult.Success;
+                bool updateFirmwareFlag = false;
+                bool updateDriverFlag = false;
+                if (StateManager.bluetoothDeviceDto.Version == null || StateManager.bluetoothDeviceDto.Version.FWRevision == null)
+                {
+                    RalvaVo.Error("Device firmware version is not available", nameof(CheckVersionInfoAsync));
+                    return VersionCheckResult.DeviceInformationNotAvailable;
+                }
+
+                VersionDto versionInfo = StateManager.bluetoothDeviceDto.Version;
+                int deviceFwVersion = Convert.ToInt32(versionInfo.FWRevision);
+                var fwVersionInfo = StateManager.FunctionVersionInfos;
+
+                // Revisions are compared as integers, so non-numeric text throws and ends in the
+                // unknown-error result.
+                bool isFwVersionAvailable = fwVersionInfo.Exists(info => Convert.ToInt32(info.FWRevision) == deviceFwVersion);
+
+                if (!isFwVersionAvailable)
+                {
+                    fwVersionInfo = fwVersionInfo.OrderBy(info => Convert.ToInt32(info.FWRevision)).ToList();
+                    // Min and Max here compare the revision strings as text, not numbers, so "9"
+                    // ranks above "10" even though the list is sorted numerically above.
+                    int MinFWRevision = Convert.ToInt32(fwVersionInfo.Min(minFw => minFw.FWRevision));
+                    int MaxFWRevision = Convert.ToInt32(fwVersionInfo.Max(maxFw => maxFw.FWRevision));
+
+                    if (deviceFwVersion >= MinFWRevision && deviceFwVersion <= MaxFWRevision)
+                        isFwVersionAvailable = true;
+                    else if (deviceFwVersion < MinFWRevision)
+                        updateFirmwareFlag = true;
+                    else
+                        updateDriverFlag = true;
+                }
+
+                if (updateFirmwareFlag)
+                {
+                    RalvaVo.Info("Firmware update required.", nameof(CheckVersionInfoAsync));
+                    versionCheckResult = VersionCheckResult.UpdateFirmware;
+                }
+                else if (updateDriverFlag)
+                {
+                    RalvaVo.Info("Driver version update required.", nameof(CheckVersionInfoAsync));
+                    versionCheckResult = VersionCheckResult.UpdateDriver;
+                }
+                else if (isFwVersionAvailable)
+                {
+                    RalvaVo.Info("Device and driver versions are compatible.", nameof(CheckVersionInfoAsync));
+                    versionCheckResult = VersionCheckResult.Success;
+                }
+                else
+                {
+                    versionCheckResult = VersionCheckResult.VersionCheckUnknownError;
+                }
+                return versionCheckResult;
+            }
+            catch (Exception ex)
+            {
+                RalvaVo.Error(ex.Message, nameof(CheckVersionInfoAsync));
+                return VersionCheckResult.VersionCheckUnknownError;
+            }
+        }
+        #endregion
+
+        #region Print History And Total Attempts 
+        /// <summary>
+        /// Reads the big-endian successful-print count from bytes 1-4. There is no exception
+        /// handling here, so a short response leaves zeros in the missing bytes.
+        /// </summary>
+        public static void GetPrinterOperationHistory(List<byte> response)
+        {
+            byte[] byt_PrinterErrValue = new byte[4];
+            int startPos = 0;
+            MemoryStream stream_PrintRes = new MemoryStream(response.ToArray());
+            // First position is from where we want to start reading 
+            stream_PrintRes.Position = 1;
+            // Read from 1st position upto 4th position, save it in matching byte array
+            stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
+            int ErrVal = byt_PrinterErrValue.GetInt(startPos);
+            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfSuccessfulPrint = ErrVal;
+            RalvaVo.Debug($"SuccessPrintsCount : {StateManager.bluetoothDeviceDto?.PrinterInfo?.TotalNumberOfSuccessfulPrint}", nameof(GetPrinterOperationHistory));
+        }
+
+        /// <summary>
+        /// Reads the total print-attempt count the same way as the success count, from bytes 1-4.
+        /// </summary>
+        public static void GetTotalPrintAttempts(List<byte> response)
+        {
+            byte[] byt_PrinterErrValue = new byte[4];
+            int startPos = 0;
+            MemoryStream stream_PrintRes = new MemoryStream(response.ToArray());
+            stream_PrintRes.Position = 1;
+            stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
+            int ErrVal = byt_PrinterErrValue.GetInt(startPos);
+            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfPrintAttempts = ErrVal;
+            RalvaVo.Debug($"TotalPrintAttempts : {StateManager.bluetoothDeviceDto?.PrinterInfo?.TotalNumberOfPrintAttempts}", nameof(GetTotalPrintAttempts));
+        }
+
+        #endregion
+    }
+}

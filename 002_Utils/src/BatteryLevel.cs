@@ -1,0 +1,33 @@
+namespace Utils
+{
+    /// <summary>
+    /// BatteryLevel constant.
+    /// </summary>
+    public enum BatteryLevel
+    {
+        /// <summary>
+        /// Battery is not at all good.
+        /// </summary>
+        BatteryNotGood,
+
+        /// <summary>
+        /// Battery is low.
+        /// </summary>
+        BatteryLow,
+
+        /// <summary>
+        /// Battery is half full.
+        /// </summary>
+        BatteryHalf,
+
+        /// <summary>
+        /// Battery is full.
+        /// </summary>
+        BatteryFull,
+
+        /// <summary>
+        /// No battery.
+        /// </summary>
+        NoBattery,
+    }
+}

@@ -1,0 +1,18 @@
+namespace Utils
+{
+    /// <summary>
+    /// PC Bluetooth settings App State.
+    /// </summary>
+    public enum PCBluetoothSettingState
+    {
+        /// <summary>
+        /// Bluetooth settings enabled.
+        /// </summary>
+        BluetoothSettingsEnabled,
+
+        /// <summary>
+        /// Bluetooth settings disabled.
+        /// </summary>
+        BluetoothSettingsDisabled,
+    }
+}

@@ -1,0 +1,229 @@
+namespace Dravonor.Teltetro.PrinterDriver.CustomAction
+{
+    using log4net;
+    using Microsoft.Deployment.WindowsInstaller;
+    using System;
+    using System.Management;
+
+    /// <summary>
+    /// Each entry point creates its own Installer, so no state carries over from one action to the
+    /// next. Every exception is caught and turned into ActionResult.Failure, after logging its
+    /// message to the installer session.
+    /// </summary>
+    public class CustomActions
+    {
+        [CustomAction]
+        public static ActionResult AddPrinter(Session session)
+        {
+            session.Log("Begin InstallPrinter");
+            try
+            {
+                if (new Installer().InstallPrinter())
+                {
+                    session.Log("CustomAction InstallPrinter Success: ");
+                    return ActionResult.Success;
+                }
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction InstallPrinter failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            // A false return from InstallPrinter, with no exception, also ends here as Failure,
+            // but nothing is logged for that case.
+            return ActionResult.Failure;
+        }
+
+        [CustomAction]
+        public static ActionResult updateUninstallReg(Session session)
+        {
+            session.Log("Begin updateUninstallReg");
+            try
+            {
+                // Success depends only on UpdateReg not throwing, because no return value is
+                // inspected.
+                new Installer().UpdateReg();
+                return ActionResult.Success;
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction updateUninstallReg failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+        }
+
+        [CustomAction]
+        public static ActionResult ModifyPrinter(Session session)
+        {
+            session.Log("Begin ModifyPrinter");
+            try
+            {
+                Installer installer = new Installer();
+                // Repair runs first and its result is ignored; only the InstallPrinter call that
+                // follows decides whether the action succeeds.
+                installer.RepairPrinter();
+                if (installer.InstallPrinter())
+                {
+                    session.Log("CustomAction ModifyPrinter Success: ");
+                    return ActionResult.Success;
+                }
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction ModifyPrinter failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            return ActionResult.Failure;
+        }
+
+        [CustomAction]
+        public static ActionResult RemovePrinter(Session session)
+        {
+            session.Log("Begin Uninstall Printer");
+            try
+            {
+                if (new Installer().UninstallPrinter())
+                {
+                    session.Log("CustomAction UninstallPrinter Success: ");
+                    return ActionResult.Success;
+                }
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction UninstallPrinter failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            return ActionResult.Failure;
+        }
+
+        [CustomAction]
+        public static ActionResult AddLanguage(Session session)
+        {
+            session.Log("Begin AddLanguage");
+            try
+            {
+                Installer installer = new Installer();
+                // The returned array must hold at least ten entries, because indexes 0 through 9
+                // are read in a fixed order. A shorter array throws, and the action then fails
+                // with no language property set past the last index that existed.
+                string[] strArray = installer.AddLanguageToComboBox();
+                session["LANGUAGEJP"] = strArray[0];
+                session["LANGUAGEEN"] = strArray[1];
+                session["LANGUAGEDE"] = strArray[2];
+                session["LANGUAGEFR"] = strArray[3];
+                session["LANGUAGEESP"] = strArray[4];
+                session["LANGUAGECNT"] = strArray[5];
+                session["LANGUAGEKO"] = strArray[6];
+                session["LANGUAGEENCN"] = strArray[7];
+                session["LANGUAGEPT"] = strArray[8];
+                session["LANGUAGEITA"] = strArray[9];
+                session.Log("CustomAction AddLanguage Success: ");
+                return ActionResult.Success;
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction AddLanguage failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+        }
+
+        [CustomAction]
+        public static ActionResult CheckInstallerCompatibility(Session session)
+        {
+            session.Log("Begin CheckInstallerCompatibility");
+            try
+            {
+                // A false result fails the action without writing a log entry, so the only sign of
+                // it is the failed action itself.
+                if (new Installer().CheckCompatibility())
+                {
+                    return ActionResult.Success;
+                }
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction CheckInstallerCompatibility failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            return ActionResult.Failure;
+        }
+
+        [CustomAction]
+        public static ActionResult AddConfigValues(Session session)
+        {
+            session.Log("Begin AddConfigValues");
+            try
+            {
+                // CustomActionData is only filled for deferred custom actions; in an immediate one
+                // these keys are missing and every value keeps its default.
+                CustomActionData customActionData = session.CustomActionData;
+                string str = "0";
+                string str2 = "0";
+                string str3 = "";
+                // Region and InstallMode are read only when LogCollection is present in the
+                // deferred data; without it, Region stays "0" and InstallMode stays empty even if
+                // they were passed.
+                if ((customActionData != null) && (customActionData["LogCollection"] != null))
+                {
+                    str = customActionData["LogCollection"];
+                    if (customActionData["Region"] != null)
+                    {
+                        str2 = customActionData["Region"];
+                    }
+                    if (customActionData["InstallMode"] != null)
+                    {
+                        str3 = customActionData["InstallMode"];
+                    }
+                }
+                // "1" is the only value that turns log collection on; any other string, including
+                // an empty one, leaves it off.
+                bool flag = (str == "1") ? true : false;
+                session.Log("Region:" + str2);
+                if (new Installer().AddAllConfig(str2, flag, str3))
+                {
+                    session.Log("CustomAction AddConfigValues Success: ");
+                    return ActionResult.Success;
+                }
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction AddConfigValues failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            return ActionResult.Failure;
+        }
+
+        [CustomAction]
+        public static ActionResult RollBackPrinter(Session session)
+        {
+            session.Log("Begin RollBackPrinter Printer");
+            try
+            {
+                Installer installer = new Installer();
+                CustomActionData customActionData = session.CustomActionData;
+                string str = "0";
+                string str2 = "0";
+                // As in AddConfigValues, Region is taken only when LogCollection is present, so
+                // both values fall back to "0" together when it is absent.
+                if ((customActionData != null) && (customActionData["LogCollection"] != null))
+                {
+                    str = customActionData["LogCollection"];
+                    if (customActionData["Region"] != null)
+                    {
+                        str2 = customActionData["Region"];
+                    }
+                }
+                installer.PerformRollbackActionItem(str, str2);
+                session.Log("CustomAction RollBackPrinter Success: ");
+            }
+            catch (Exception exception)
+            {
+                session.Log("CustomAction RollBackPrinter failed: " + exception.Message);
+                return ActionResult.Failure;
+            }
+            // Success is reported whenever PerformRollbackActionItem returns without throwing,
+            // since its outcome is not checked here.
+            return ActionResult.Success;
+        }
+    }
+}

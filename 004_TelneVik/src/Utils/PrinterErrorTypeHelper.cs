@@ -1,0 +1,95 @@
+using TelneVik.Core.Data;
+
+namespace TelneVik.Utils
+{
+    /// <summary>
+    /// Helper class for parsing printer error types
+    /// </summary>
+    public static class PrinterErrorTypeHelper
+    {
+        /// <summary>
+        /// Parses an error value to return the corresponding PrinterErrorType.
+        /// Returns the highest priority error from multiple error flags.
+        /// </summary>
+        /// <param name="errorValue">Binary value representing printer error state</param>
+        /// <returns>Parsed PrinterErrorType</returns>
+        public static PrinterErrorType Parse(int errorValue)
+        {
+            // Zero means no flag is set, so it short-circuits before any bit test.
+            if (errorValue == 0)
+            {
+                return PrinterErrorType.NoError;
+            }
+
+            // Bits: MSB ............ LSB (32 bits)
+            // 0 (LSB) .. 6: Printer error flags 0 .. 6
+            // 29 .. 31 (MSB): Printer error flags 7 .. 9
+            // Other bits (7 .. 28): Reserved
+
+            // Return the highest priority error
+            if (IsBitSet(errorValue, 0)) return PrinterErrorType.BatteryNgError;
+            // Checks run from bit 0 upward, so when several flags are set the lowest bit wins;
+            // reordering these lines changes which error is reported.
+            if (IsBitSet(errorValue, 1)) return PrinterErrorType.NoBatteryError;
+            if (IsBitSet(errorValue, 2)) return PrinterErrorType.BatteryTempError;
+            if (IsBitSet(errorValue, 3)) return PrinterErrorType.BatteryChargeFaultError;
+            if (IsBitSet(errorValue, 4)) return PrinterErrorType.FilmJammedError;
+            if (IsBitSet(errorValue, 5)) return PrinterErrorType.PrinterMechaError;
+            if (IsBitSet(errorValue, 6)) return PrinterErrorType.DoorOpenError;
+            if (IsBitSet(errorValue, 29)) return PrinterErrorType.SwAbnormalityError;
+            if (IsBitSet(errorValue, 30)) return PrinterErrorType.HwAbnormalityError;
+            if (IsBitSet(errorValue, 31)) return PrinterErrorType.MechaAbnormalityError;
+
+            // Reached only when every set bit lies in 7..28.
+            return PrinterErrorType.ReservedError;
+        }
+
+        /// <summary>
+        /// Maps an error-kind word to a ResultCode. Returns Unknown for zero or when the lowest set
+        /// bit is reserved.
+        /// </summary>
+        public static ResultCode GetResultCodeFromErrorKind(int errorKind)
+        {
+            var e = errorKind;
+            var o = ResultCode.Unknown;
+
+            // Bits are scanned from high to low, so the lowest set bit takes precedence
+            for (int b = 31; b >= 0; b--)
+            {
+                // The mask keeps only bit b, so the sign bit at 31 tests the same as any other
+                // bit.
+                if (((e >> b) & 0x1) != 1)
+                {
+                    continue;
+                }
+
+                // Each set bit overwrites o, so the last one written (the lowest set bit) is the
+                // result. For example, 0x80000011 gives InsufficientBattery.
+                switch (b)
+                {
+                    case 0: o = ResultCode.InsufficientBattery; break;
+                    case 1: o = ResultCode.NoBattery; break;
+                    case 2: o = ResultCode.Overheat; break;
+                    case 3: o = ResultCode.BatteryChargeFault; break;
+                    case 4: o = ResultCode.FilmOrCoverJammed; break;
+                    case 5: o = ResultCode.OtherPrintError; break;
+                    case 6: o = ResultCode.DoorOpen; break;
+                    case 29: o = ResultCode.SoftwareAbnormality; break;
+                    case 30: o = ResultCode.HardwareAbnormality; break;
+                    case 31: o = ResultCode.MechanicalAbnormality; break;
+                    // A reserved bit still overwrites any higher bit seen earlier, so 0x00000180
+                    // yields Unknown rather than DoorOpen.
+                    default: o = ResultCode.Unknown; break; // reserved
+                }
+            }
+
+            return o;
+        }
+
+
+        private static bool IsBitSet(int value, int bitPosition)
+        {
+            return ((value >> bitPosition) & 1) == 1;
+        }
+    }
+}
