@@ -127,7 +127,7 @@ namespace Utils
         /// <summary>
         /// Default device filter value.
         /// </summary>
-        private const string DefaultDeviceFilterValue = "TELTETRO-P-A3";
+        public const string DefaultDeviceFilterValue = "TELTETRO-P-A3";
 
         /// <summary>
         /// Default image loading timeout value

@@ -29,5 +29,10 @@ namespace Utils
         /// No battery.
         /// </summary>
         NoBattery,
+
+        /// <summary>
+        /// Battery level the printer reported outside the known levels.
+        /// </summary>
+        Empty = -1,
     }
 }

@@ -18,8 +18,8 @@ namespace Utils
         private static readonly string postHogStageApiKey = "<POSTHOG_STAGE_API_KEY>";
         // Production
         private static readonly string postHogProductionApiKey = "<POSTHOG_PRODUCTION_API_KEY>";
-        // PostHog Api Host
-        private static readonly string postHogApiHost = "https://eu.posthog.com";
+        // PostHog Api Host, taken from the POSTHOG_API_HOST environment variable when it is set
+        private static string postHogApiHost => Environment.GetEnvironmentVariable("POSTHOG_API_HOST") ?? "https://eu.posthog.com";
 
         /// <summary>
         /// name of the app.

@@ -1,4 +1,3 @@
-using TelneVik.Core.Commands;
 using TelneVik.Core.Data;
 using TelneVik.Interfaces;
 

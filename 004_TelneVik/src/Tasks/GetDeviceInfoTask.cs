@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using TelneVik.Core.Data;
-using TelneVik.Logger;
+using Logger;
 using TelneVik.Utils;
 
 namespace TelneVik.Tasks
@@ -59,7 +59,7 @@ namespace TelneVik.Tasks
         {
             // A failed or missing response ends the whole sequence, and BaseTask then records it
             // as a success; fields not yet fetched stay "".
-            if (response == null || response.Status != BleStatus.Ok)
+            if (response == null || response.Status != BleResponseStatus.OK)
             {
                 // Error - complete task with failure
                 return true;

@@ -1,6 +1,6 @@
 using System;
 using TelneVik.Core.Data;
-using TelneVik.Logger;
+using Logger;
 using TelneVik.Utils;
 
 namespace TelneVik.Tasks

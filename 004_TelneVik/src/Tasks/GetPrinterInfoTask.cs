@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using TelneVik.Core.Data;
-using TelneVik.Logger;
+using Logger;
 using TelneVik.Utils;
 using Utils;
 
@@ -58,7 +58,7 @@ namespace TelneVik.Tasks
         /// </summary>
         protected override bool OnResponse(BleResponse response)
         {
-            if (response == null || response.Status != BleStatus.Ok)
+            if (response == null || response.Status != BleResponseStatus.OK)
             {
                 RalvaVo.Error("GetPrinterInfoTask: Invalid response");
                 return true; // Complete task with failure

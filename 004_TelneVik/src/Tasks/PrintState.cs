@@ -1,7 +1,5 @@
-using TelneVik.Core.Commands;
 using TelneVik.Core.Connection;
 using TelneVik.Core.Data;
-using TelneVik.Core.Debug;
 using TelneVik.Interfaces;
 
 namespace TelneVik.Tasks;

@@ -61,7 +61,7 @@ namespace TelneVik.Tasks
                 Logger.RalvaVo.Error($"StartPrintTask: Error converting image: {ex.Message}", "OnStart");
                 // A null or unconvertible image fails the task before any Bluetooth request is
                 // sent.
-                Finish(false);
+                Finish(false, null);
             }
         }
 
@@ -69,7 +69,7 @@ namespace TelneVik.Tasks
         {
             // A missing or failed response ends the task in any state. Returning true means the
             // task is finished.
-            if (response == null || response.Status != BleResponseStatus.Success)
+            if (response == null || response.Status != BleResponseStatus.OK)
             {
                 Logger.RalvaVo.Error($"StartPrintTask: Invalid response in state {_currentState}", "OnResponse");
                 return true;

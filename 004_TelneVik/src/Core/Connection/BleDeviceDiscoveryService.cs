@@ -125,6 +125,29 @@ namespace TelneVik.Core.Connection
         }
 
         /// <summary>
+        /// Stops the current device watcher. IsDiscovering is cleared when the watcher reports
+        /// Stopped, and devices still being converted are dropped.
+        /// </summary>
+        public void StopDiscovery()
+        {
+            try
+            {
+                if (_deviceWatcher == null || !IsDiscovering)
+                {
+                    return;
+                }
+
+                Logger.RalvaVo.Info("[Discovery] Stopping device discovery");
+                _deviceWatcher.Stop();
+            }
+            catch (Exception ex)
+            {
+                Logger.RalvaVo.Error($"[Discovery] Error stopping discovery: {ex.Message}");
+                DiscoveryError?.Invoke(ex.Message);
+            }
+        }
+
+        /// <summary>
         /// Gets a device by name (case-sensitive)
         /// </summary>
         public BleDeviceDto? GetDeviceByName(string deviceName)
