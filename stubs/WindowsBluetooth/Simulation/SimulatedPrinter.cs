@@ -87,9 +87,9 @@ namespace BluetoothStandIn
         public int FilmRemaining { get; set; } = 10;
 
         /// <summary>
-        /// Battery level, 0 to 7.
+        /// Battery level: 0 not good, 1 low, 2 half, 3 full, 4 no battery (3 bits on the wire).
         /// </summary>
-        public int BatteryLevel { get; set; } = 4;
+        public int BatteryLevel { get; set; } = 3;
 
         public bool Charging { get; set; }
 
