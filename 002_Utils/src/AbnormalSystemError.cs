@@ -28,6 +28,16 @@ namespace Utils
         /// <summary>
         /// DE005 error.
         /// </summary>
-        DE005
+        DE005,
+
+        /// <summary>
+        /// The connected device is not a printer: it reports no print function.
+        /// </summary>
+        InvalidProduct,
+
+        /// <summary>
+        /// The printer's firmware is not one this driver supports.
+        /// </summary>
+        ProductIncompatibility
     }
 }

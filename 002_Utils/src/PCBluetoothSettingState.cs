@@ -14,5 +14,10 @@ namespace Utils
         /// Bluetooth settings disabled.
         /// </summary>
         BluetoothSettingsDisabled,
+
+        /// <summary>
+        /// The user is asked to check the PC's Bluetooth settings.
+        /// </summary>
+        OperationOngoing,
     }
 }

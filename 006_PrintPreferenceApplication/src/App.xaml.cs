@@ -49,6 +49,7 @@ namespace PrintPreferenceApplication
             // accessor sees the complete set.
             Utils.ContainerAccessor.SetContainer(_unityContainer);
             Logger.RalvaVo.Initialize(appName);
+            Logger.RalvaVo.DeleteOldLogs();
 
             // A missing file is created with defaults and an existing one is loaded; either
             // failure is logged, shown and shuts the application down.
@@ -100,12 +101,12 @@ namespace PrintPreferenceApplication
             {
                 Interfaces.IBLECommunicationService iBLECommunicationService;
                 iBLECommunicationService = _unityContainer.Resolve<Interfaces.IBLECommunicationService>();
-                iBLECommunicationService.SetApplicationBleState(global::Utils.ApplicationState.Exiting);
+                iBLECommunicationService.SetApplicationBleState(global::Utils.ApplicationState.ShutdownRequested);
 
                 var bluetoothConnectionService = _unityContainer.Resolve<Interfaces.ITelneVikService>();
                 // The disconnect is not awaited, so exit carries on while it runs.
                 bluetoothConnectionService.DisconnectAsync();
-                Services.StateManagingService.currentState = global::Utils.ProcessState.NoConnection;
+                Services.StateManagingService.currentState = global::Utils.ProcessState.BleDisconneted;
             }
             finally
             {

@@ -10,6 +10,7 @@ using ReactiveUI;
 
 using PrintPreferenceApplication.ViewModel;
 using PrintPreferenceApplication.Resources;
+using Unity;
 
 namespace PrintPreferenceApplication
 {
@@ -178,8 +179,18 @@ namespace PrintPreferenceApplication
             {
                 ViewModel.SetParentWindow(window);
             }
+
+            // Every tab's view exists now: load the image the driver handed over.
+            _ = Utils.ContainerAccessor.GetContainer().Resolve<Interfaces.IPrintService>().ProcessImage();
         }
 
         private ScrollViewer _navigationScrollbar;
+	}
+
+	/// <summary>
+	/// Non-generic base so MainWindow.xaml can use it as its root element.
+	/// </summary>
+	public class MainWindowViewBase : ReactiveWindow<MainViewModel>
+	{
 	}
 }

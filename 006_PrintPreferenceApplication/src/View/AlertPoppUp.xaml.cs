@@ -40,7 +40,7 @@ namespace PrintPreferenceApplication.View
                     vm => vm.PopUpMessage, view => view.PopUpMessage.Text)
                     .DisposeWith(disposableRegistration);
                 this.BindCommand(ViewModel,
-                    vm => vm.OpenLinkCommand, view => view.hyperlink)
+                    vm => vm.OpenLinkCommand, view => view.hyperlink, vm => vm.Url)
                    .DisposeWith(disposableRegistration);
 
             });
@@ -104,9 +104,9 @@ namespace PrintPreferenceApplication.View
 
 
     /// <summary>
-    /// Nomal View base
+    /// Non-generic base so AlertPopUp.xaml can use it as its root element.
     /// </summary>
-    public class PrintingPreferencesViewBase : ReactiveUserControl<PrintingPreferencesViewModel>
+    public class AlertPopUpViewBase : ReactiveUserControl<PopUpViewModel>
     {
     }
 }

@@ -1,4 +1,3 @@
-using PrintPreferenceApplication.DI;
 using PrintPreferenceApplication.Model;
 using PrintPreferenceApplication.Resources;
 using PrintPreferenceApplication.ViewModel;
@@ -83,7 +82,7 @@ namespace PrintPreferenceApplication.View
 
             this.OneWayBind(ViewModel, vm => vm.FwVersion, view => view.FwVersion.Content).DisposeWith(disposableRegistration);
 
-            this.BindCommand(ViewModel, vm => vm.OpenLinkCommand, view => view.ConnectionIssue)
+            this.BindCommand(ViewModel, vm => vm.OpenLinkCommand, view => view.ConnectionIssue, Observable.Return(ResourceLoader.GetStringResource("ConnectionIssueUrl")))
               .DisposeWith(disposableRegistration);
         }
     }

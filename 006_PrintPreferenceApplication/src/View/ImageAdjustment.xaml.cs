@@ -45,6 +45,9 @@ namespace PrintPreferenceApplication.View
                 this.Bind(ViewModel, vm => vm.YellowValue, view => view.YellowSlider.Value)
                         .DisposeWith(disposableRegistration);
 
+                this.Bind(ViewModel, vm => vm.IsSaveSettingsChecked, view => view.SaveSettingsCheckBox.IsChecked)
+                        .DisposeWith(disposableRegistration);
+
                 //リセットボタン
                 this.BindCommand(ViewModel, vm => vm.ResetCommand, view => view.ResetButton).DisposeWith(disposableRegistration);
 

@@ -1,4 +1,3 @@
-using PrintPreferenceApplication.Extentions;
 using PrintPreferenceApplication.Resources;
 using PrintPreferenceApplication.ViewModel;
 using ReactiveUI;

@@ -1,4 +1,3 @@
-using PrintPreferenceApplication.Extentions;
 using PrintPreferenceApplication.ViewModel;
 using ReactiveUI;
 using System.Reactive.Disposables;

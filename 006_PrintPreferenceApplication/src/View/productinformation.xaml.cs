@@ -1,6 +1,8 @@
+using PrintPreferenceApplication.Resources;
 using PrintPreferenceApplication.ViewModel;
 using ReactiveUI;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Windows;
 
 namespace PrintPreferenceApplication.View;
@@ -42,19 +44,22 @@ public partial class ProductInformation : ProductInformationViewBase
         this.BindCommand(
                 ViewModel,
                 vm => vm.OpenLinkCommand,
-                view => view.LinkWideProductPageLink
+                view => view.LinkWideProductPageLink,
+                Observable.Return(ResourceLoader.GetStringResource("ProductPageUrl"))
             ).DisposeWith(disposableRegistration);
 
         this.BindCommand(
                 ViewModel,
                 vm => vm.OpenLinkCommand,
-                view => view.DownloadSoftwareLink
+                view => view.DownloadSoftwareLink,
+                Observable.Return(ResourceLoader.GetStringResource("DownloadSoftwareUrl"))
             ).DisposeWith(disposableRegistration);
 
         this.BindCommand(
                 ViewModel,
                 vm => vm.OpenLinkCommand,
-                view => view.FrequentlyAskedQuestionsLink
+                view => view.FrequentlyAskedQuestionsLink,
+                Observable.Return(ResourceLoader.GetStringResource("FaqUrl"))
             ).DisposeWith(disposableRegistration);
 
         this.BindCommand(

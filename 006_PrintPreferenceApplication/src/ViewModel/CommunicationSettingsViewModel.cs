@@ -258,8 +258,8 @@ namespace PrintPreferenceApplication.ViewModel
                     RalvaVo.Error("Error occurred while writing the configuration file");
                 }
                 IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
-                _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.BleDisconnected);
-                StateManagingService.currentState = ProcessState.DeviceNotConnected;
+                _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.DeviceDisconnected);
+                StateManagingService.currentState = ProcessState.BleDisconneted;
                 // A film count of -1 means no printer is connected. The signal lost and failed
                 // connect paths use the same value.
                 _printService.FilmRemaining = -1;
@@ -271,7 +271,7 @@ namespace PrintPreferenceApplication.ViewModel
                     // A failed connect raises UnableToConnectDeviceError. The constructor routes
                     // this event to SignalLost_NotificationEvent, which shows the
                     // unable-to-connect pop-up.
-                    UnableToConnectDeviceError?.Invoke(bluetoothDevice, AbnormalSystemError.UnableToConnect);
+                    UnableToConnectDeviceError?.Invoke(bluetoothDevice, AbnormalSystemError.DE002);
                 }
             }
         }
@@ -331,7 +331,7 @@ namespace PrintPreferenceApplication.ViewModel
         /// <returns>Flag to return as operation is success or failure</returns>
         private async Task<bool> ConnectPrinter(BleDeviceModel bluetoothDevice)
         {
-            _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.ConnectingToBluetoothDevice);
+            _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.InitializeBluetooth);
             // The target is remembered so a later UpdateDeviceList event can remove it from the
             // list after an error pop-up is confirmed.
             _deviceNeedToBeConnected = bluetoothDevice;
@@ -371,12 +371,12 @@ namespace PrintPreferenceApplication.ViewModel
                 // The firmware check button is enabled only while some listed device is marked
                 // connected.
                 IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
-                StateManagingService.currentState = ProcessState.DeviceConnected;
+                StateManagingService.currentState = ProcessState.BleConnected;
             }
 
             if (!isSucceed)
             {
-                _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.BleDisconnected);
+                _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.DeviceDisconnected);
                 IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
                 bluetoothDevice.IsPrinterDriverConnected = false;
                 ConnectedDeviceName = ResourceLoader.GetStringResource("NoDeviceConnected");
@@ -404,9 +404,9 @@ namespace PrintPreferenceApplication.ViewModel
                 // the region.
                 if (ConfigManager.RegionData.isLogCollection)
                 {
-                    ServerEvents.PostConnectFailureEvent(AbnormalSystemError.UnableToConnect.ToString());
+                    ServerEvents.PostConnectFailureEvent(AbnormalSystemError.DE002.ToString());
                 }
-                StateManagingService.currentState = ProcessState.DeviceNotConnected;
+                StateManagingService.currentState = ProcessState.BleDisconneted;
             }
             _parentWindow.IsEnabled = true;
             _bluetoothCommunicationService.InvokeSpinnerVisibilityEvent(false);
@@ -428,7 +428,7 @@ namespace PrintPreferenceApplication.ViewModel
             var ErrorMessageKey = string.Empty;
             switch (abnormalSystemError)
             {
-                case AbnormalSystemError.UnableToConnect:
+                case AbnormalSystemError.DE002:
                     Error("Unable to connect: " + $"{abnormalSystemError}.");
                     // No pop-up is shown while a PC Bluetooth settings operation is in progress.
                     // This early return also skips hiding the spinner and re-enabling the window.
@@ -453,7 +453,7 @@ namespace PrintPreferenceApplication.ViewModel
                         {
                             // Pressing OK at startup shuts the application down. The clear and UI
                             // reset after it are written as if execution could continue.
-                            if (currentState == ProcessState.StartUp)
+                            if (currentState == ProcessState.Started)
                             {
                                 Application.Current.Shutdown();
                             }
@@ -476,7 +476,7 @@ namespace PrintPreferenceApplication.ViewModel
                     {
                         if (isCancelClicked)
                         {
-                            if (currentState == ProcessState.StartUp)
+                            if (currentState == ProcessState.Started)
                             {
                                 Application.Current.Shutdown();
                             }

@@ -243,7 +243,7 @@ namespace PrintPreferenceApplication.ViewModel
                     OriginalImage = _imageProcLib.BitmapToBitmapImage(_printService.InputImage);
                     RalvaVo.Debug("Converted Bitmap to BitmapImage.");
                     ImageAfterProcess = OriginalImage;
-                    StateManagingService.currentImageState = ImageState.Loaded;
+                    StateManagingService.currentImageState = ImageState.ImageReady;
 
                     // Any non-zero slider value, for example cyan restored as 5 from saved
                     // settings, gets applied to the freshly loaded image so the preview matches
@@ -264,7 +264,7 @@ namespace PrintPreferenceApplication.ViewModel
                     _printService.OutImage = _printService.InputImage;
                 }
 
-                StateManagingService.currentImageState = ImageState.Loaded;
+                StateManagingService.currentImageState = ImageState.ImageReady;
                 // This raises the preview event on both paths, so when adjustments ran it fires
                 // twice: once inside AdjustImage and once here.
                 _printService.InvokeImageReadyForPreviewEvent(true);
@@ -273,7 +273,7 @@ namespace PrintPreferenceApplication.ViewModel
             }
             else
             {
-                StateManagingService.currentImageState = ImageState.Invalid;
+                StateManagingService.currentImageState = ImageState.InvalidImage;
                 // Invalid is set before the UI-thread call, so any AdjustImage call made during
                 // shutdown does nothing.
                 Application.Current.Dispatcher.Invoke(() =>
@@ -294,7 +294,7 @@ namespace PrintPreferenceApplication.ViewModel
         {
             // Guards against processing before OriginalImage exists, and after the image was
             // marked invalid.
-            if (StateManagingService.currentImageState == ImageState.Loaded)
+            if (StateManagingService.currentImageState == ImageState.ImageReady)
             {
                 ImageAfterProcess = _imageProcLib.ProcessImage(OriginalImage, CyanValue, MagentaValue,
                     YellowValue, ContrastValue, BrightnessValue, SaturationValue);

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PrintPreferenceApplication.Extentions;
 using PrintPreferenceApplication.Interfaces;
 using PrintPreferenceApplication.Resources;
 using PrintPreferenceApplication.Utils;
@@ -91,16 +90,16 @@ namespace PrintPreferenceApplication.ViewModel
 
             SupportedLanguages = new List<SupportingLanguages>
             {
-                new SupportingLanguages(Languages.Japanese, Constants.s_Japanese),
-                new SupportingLanguages(Languages.English, Constants.s_English),
-                new SupportingLanguages(Languages.German, Constants.s_German),
-                new SupportingLanguages(Languages.French, Constants.s_French),
-                new SupportingLanguages(Languages.Spanish, Constants.s_Spanish),
-                new SupportingLanguages(Languages.ChineseTraditional, Constants.s_ChineseTraditional),
-                new SupportingLanguages(Languages.Korean, Constants.s_Korean),
-                new SupportingLanguages(Languages.EnglishChinese, Constants.s_EnglishChinese),
-                new SupportingLanguages(Languages.Portuguese, Constants.s_Portuguese),
-                new SupportingLanguages(Languages.Italian, Constants.s_Italian),
+                new SupportingLanguages(Languages.ja, Constants.s_Japanese),
+                new SupportingLanguages(Languages.en, Constants.s_English),
+                new SupportingLanguages(Languages.de, Constants.s_German),
+                new SupportingLanguages(Languages.fr, Constants.s_French),
+                new SupportingLanguages(Languages.es, Constants.s_Spanish),
+                new SupportingLanguages(Languages.zht, Constants.s_ChineseTraditional),
+                new SupportingLanguages(Languages.ko, Constants.s_Korean),
+                new SupportingLanguages(Languages.ezh, Constants.s_EnglishChinese),
+                new SupportingLanguages(Languages.pt, Constants.s_Portuguese),
+                new SupportingLanguages(Languages.it, Constants.s_Italian),
             };
 
             // The backing field is set directly so construction does not trigger
