@@ -15,6 +15,7 @@ using TelneVik.Manager;
 using TelneVik.Tasks;
 using Unity;
 using Utils;
+using Windows.Devices.Bluetooth;
 
 namespace PrintPreferenceApplication.Services
 {
@@ -136,10 +137,14 @@ namespace PrintPreferenceApplication.Services
         {
             string deviceId = ConfigManager.ConfigData.BluetoothDeviceId;
             BleDeviceDto device = null;
-            Windows.Devices.Bluetooth.BluetoothLEDevice bluetoothDevice = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(deviceId);
-            if (bluetoothDevice != null)
+            try
             {
-                device = BleDeviceDto.FromBluetoothLEDevice(bluetoothDevice, bluetoothDevice.DeviceInformation);
+                BluetoothLEDevice bluetoothDevice = await BluetoothLEDevice.FromIdAsync(deviceId);
+                device = BleDeviceDto.FromBluetoothLEDevice(bluetoothDevice, bluetoothDevice?.DeviceInformation);
+            }
+            catch (Exception exception)
+            {
+                Logger.RalvaVo.Error($"The saved printer {deviceId} cannot be found: {exception.Message}");
             }
 
             if (device == null || !await ConnectAsync(device))

@@ -34,6 +34,12 @@ namespace PrintPreferenceApplication.View
                 this.BindCommand(ViewModel,
                     vm => vm.CancelButtonCommand, view => view.CancelButton)
                    .DisposeWith(disposableRegistration);
+                this.OneWayBind(ViewModel,
+                    vm => vm.IsOkButtonVisible, view => view.OkButton.Visibility)
+                   .DisposeWith(disposableRegistration);
+                this.OneWayBind(ViewModel,
+                    vm => vm.IsCancelButtonVisible, view => view.CancelButton.Visibility)
+                   .DisposeWith(disposableRegistration);
                 // This is a two-way binding, unlike the command bindings, so text changes flow
                 // both ways.
                 this.Bind(ViewModel,

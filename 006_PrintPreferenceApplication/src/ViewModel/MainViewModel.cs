@@ -79,6 +79,7 @@ namespace PrintPreferenceApplication.ViewModel
                 }
             };
             _telneVikService.PrinterInfoRetrievalCompleted += ShowPrinterStatus;
+            _telneVikService.ConnectionLost += (device, error) => PrinterStatus = ResourceLoader.GetStringResource("NoDeviceConnected");
             _printService.PrintProgressChanged += ShowPrintProgress;
         }
 

@@ -28,12 +28,24 @@ namespace PrintPreferenceApplication.ViewModel
         private readonly ImageProcLib _imageProcLib = new ImageProcLib();
         private Window _parentWindow;
         private bool _isPreviewOpen;
+        private string _noOfCopies;
 
         [Reactive] public string FilmType { get; set; }
 
         [Reactive] public string FilmsRemaining { get; set; }
 
-        [Reactive] public string NoOfCopies { get; set; }
+        /// <summary>
+        /// The copies box's text; a number from 1 to 10 becomes the number of copies to print.
+        /// </summary>
+        public string NoOfCopies
+        {
+            get => _noOfCopies;
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _noOfCopies, value);
+                SetNoOfCopies();
+            }
+        }
 
         /// <summary>
         /// In the order of Utils.ImageFilter, so the selected index is the stored image quality.
@@ -117,7 +129,6 @@ namespace PrintPreferenceApplication.ViewModel
         {
             int copies = Math.Max(MinNoOfCopies, Math.Min(MaxNoOfCopies, _printService.NoOfCopies + change));
             NoOfCopies = copies.ToString();
-            SetNoOfCopies();
         }
 
         private void ShowFilmsRemaining(int filmRemaining)
@@ -167,7 +178,6 @@ namespace PrintPreferenceApplication.ViewModel
                 SelectedImageQuality = (int)ImageFilter.Rich;
                 SelectedPrintSpeed = (int)PrintSpeed.High;
                 NoOfCopies = MinNoOfCopies.ToString();
-                SetNoOfCopies();
             }
         }
     }
