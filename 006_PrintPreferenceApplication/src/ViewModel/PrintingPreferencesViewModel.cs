@@ -152,7 +152,7 @@ namespace PrintPreferenceApplication.ViewModel
             _isPreviewOpen = true;
             if (StateManagingService.currentImageState == ImageState.ImageReady && _printService.OutImage != null)
             {
-                _container.Resolve<IUserNotifier>().SetPreviewImage(_imageProcLib.BitmapToBitmapImage(_printService.OutImage));
+                ShowPreviewImage();
             }
             popUpWindow.ShowDialog();
             _isPreviewOpen = false;
@@ -165,10 +165,15 @@ namespace PrintPreferenceApplication.ViewModel
                 return;
             }
 
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                _container.Resolve<IUserNotifier>().SetPreviewImage(_imageProcLib.BitmapToBitmapImage(_printService.OutImage));
-            });
+            Application.Current.Dispatcher.Invoke(ShowPreviewImage);
+        }
+
+        /// <summary>
+        /// Passes the image as it will print to the open preview pop-up.
+        /// </summary>
+        private void ShowPreviewImage()
+        {
+            _container.Resolve<IUserNotifier>().SetPreviewImage(_imageProcLib.BitmapToBitmapImage(_printService.OutImage));
         }
 
         private void RestoreDefaultSettingsClicked(bool isRestoreClicked)
