@@ -26,9 +26,10 @@ namespace PrintPreferenceApplication
                 // The main window does not exist yet, so the box is shown on the default desktop
                 // without an owner.
                 MessageBox.Show(errorMessage, messageBoxTitleNotice, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-                Application.Current.Shutdown();
-                // Leaves before the container, logger and configuration files are set up.
-                return;
+                // Ends the process before the container, logger and configuration files are set
+                // up: a Shutdown would still load the StartupUri and run OnExit, and this instance
+                // has neither services nor the mutex for them.
+                System.Environment.Exit(0);
             }
 
 			base.OnStartup(e);

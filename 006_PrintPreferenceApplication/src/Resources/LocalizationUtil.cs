@@ -21,7 +21,8 @@ namespace PrintPreferenceApplication.Resources
         }
 
         /// <summary>
-        /// Shows the privacy policy in the pop-up. The policy is written in the default language.
+        /// Shows the privacy policy in the pop-up in the given language, the default one when none
+        /// is given; each language's text is the PrivacyPolicyText_ entry of its key.
         /// </summary>
         public static void SetPrivacyPolicy(PrivacyPolicyPopUp popUp, string language = null)
         {
@@ -30,8 +31,9 @@ namespace PrintPreferenceApplication.Resources
                 return;
             }
 
-            popUp.Language = XmlLanguage.GetLanguage(language ?? DefaultLanguage.ToString());
-            popUp.PrivacyPolicyText.Text = ResourceLoader.GetStringResource("PrivacyPolicyText");
+            language ??= DefaultLanguage.ToString();
+            popUp.Language = XmlLanguage.GetLanguage(language);
+            popUp.PrivacyPolicyText.Text = ResourceLoader.GetStringResource("PrivacyPolicyText_" + language);
         }
     }
 }
