@@ -24,8 +24,6 @@ namespace TelneVik.Manager
         /// </summary>
         private const int PollingIntervalMs = 3000;
 
-        private const string BluetoothOffMessage = "Please Check your PC's Bluetooth settings.";
-
         private readonly BleDeviceDiscoveryService _discoveryService;
         private readonly BluetoothLeConnection _connection;
         private readonly BleCommunicationService _communicationService;
@@ -154,7 +152,7 @@ namespace TelneVik.Manager
             if (!await PcBluetoothStateChecker.IsBluetoothRadioOnAsync())
             {
                 RalvaVo.Warn("[TelneVikManager] Bluetooth radio is off; discovery not started", nameof(StartDiscovery));
-                BluetoothStateOff?.Invoke(BluetoothOffMessage);
+                BluetoothStateOff?.Invoke(PcBluetoothStateChecker.BluetoothOffMessage);
                 return;
             }
 

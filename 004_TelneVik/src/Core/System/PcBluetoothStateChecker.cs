@@ -12,6 +12,11 @@ namespace TelneVik.Core.System
     /// </summary>
     public sealed partial class PcBluetoothStateChecker : IDisposable
     {
+        /// <summary>
+        /// The message BluetoothRadioTurnedOff carries.
+        /// </summary>
+        public const string BluetoothOffMessage = "Please Check your PC's Bluetooth settings.";
+
         private Radio _bluetoothRadio;
         private bool _disposed;
 
@@ -86,7 +91,7 @@ namespace TelneVik.Core.System
                 if (sender.State != RadioState.On)
                 {
                     RalvaVo.Warn($"[PcBluetoothStateChecker] Bluetooth radio state is now {sender.State}.", nameof(OnBluetoothRadioStateChanged));
-                    BluetoothRadioTurnedOff?.Invoke("Please Check your PC's Bluetooth settings.");
+                    BluetoothRadioTurnedOff?.Invoke(BluetoothOffMessage);
                 }
             }
             catch (Exception ex)
