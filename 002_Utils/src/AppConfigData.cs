@@ -272,10 +272,12 @@ namespace Utils
         /// <returns>flag: True: Success, Flase: Failed.</returns>
         public bool GetConfiguration()
         {
-            if (!ReadConfigData(_appConfigPath, out ConfigData))
+            // Read into a local, so a failed read keeps the shared settings for a default write.
+            if (!ReadConfigData(_appConfigPath, out AppConfigData configData))
             {
                 return false;
             }
+            ConfigData = configData;
 
             if (string.IsNullOrEmpty(ConfigData.PrintSpeed))
             {
@@ -305,10 +307,11 @@ namespace Utils
         /// <returns>flag: True: Success, Flase: Failed.</returns>
         public bool GetRegionConfiguration()
         {
-            if (!ReadConfigData(_regionConfigPath, out RegionData))
+            if (!ReadConfigData(_regionConfigPath, out RegionConfigData regionData))
             {
                 return false;
             }
+            RegionData = regionData;
 
             return true;
         }

@@ -50,7 +50,7 @@ namespace Utils
             // "0": Rich
             // "1": Natural
             generalProps.Add("print_mode", ConfigManager.ConfigData.ImageQuality == "0" ? "rich" : "natural");
-            string currentTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss") + GetTimeRegion();
+            string currentTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + GetTimeRegion();
             generalProps.Add("printed_at", currentTime);
 
 
@@ -141,7 +141,7 @@ namespace Utils
                 string userId = ConfigManager.RegionData.UserId ?? Guid.NewGuid().ToString();
                 
                 // ---- PostHog POST request with JSON content ----
-                HttpClient client = new HttpClient
+                using HttpClient client = new HttpClient
                 {
                     BaseAddress = new Uri(postHogApiHost)
                 };
@@ -161,7 +161,7 @@ namespace Utils
                       properties = dataProperties
                   });
 
-                HttpResponseMessage response = await client.PostAsync(
+                using HttpResponseMessage response = await client.PostAsync(
                     "/capture",
                     new StringContent(postHogPostJson));
                 if (response.IsSuccessStatusCode)

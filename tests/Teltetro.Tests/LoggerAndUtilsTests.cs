@@ -110,7 +110,10 @@ namespace Teltetro.Tests
             string appConfigPath = Path.GetDirectoryName(typeof(ConfigManager).Assembly.Location) + "\\TeltetroAppConfig.xml";
             File.WriteAllText(appConfigPath, "<teltetroAppConfig><filmType>");
             Assert.False(configManager.GetConfiguration());
-            Assert.True(new ConfigManager().WriteDefaultAppConfig());
+            Assert.True(configManager.WriteDefaultAppConfig());
+            File.WriteAllText(appConfigPath.Replace("AppConfig", "RegionConfig"), "");
+            Assert.False(configManager.GetRegionConfiguration());
+            Assert.True(configManager.WriteDefaultRegionConfig());
         }
 
         [Fact]
@@ -167,10 +170,23 @@ namespace Teltetro.Tests
 
                 Task<HttpListenerContext> another = listener.GetContextAsync();
                 Assert.NotSame(another, await Task.WhenAny(another, Task.Delay(500)));
+
+                // The print time carries the local offset, so it must be local clock time.
+                Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+                TimeZoneInfo.ClearCachedData();
+                ServerEvents.PostPrintSuccessEvent(1, "TELTETRO-P-A3-70000001");
+                Assert.Same(another, await Task.WhenAny(another, Task.Delay(10000)));
+                context = await another;
+                sent = JObject.Parse(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                context.Response.Close();
+                DateTime printedAt = sent["properties"]["printed_at"].Value<DateTime>().ToUniversalTime();
+                Assert.InRange((DateTime.UtcNow - printedAt).TotalMinutes, -1, 1);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("POSTHOG_API_HOST", null);
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }
