@@ -163,14 +163,14 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
                 // Region and InstallMode are read only when LogCollection is present in the
                 // deferred data; without it, Region stays "0" and InstallMode stays empty even if
                 // they were passed.
-                if ((customActionData != null) && (customActionData["LogCollection"] != null))
+                if ((customActionData != null) && (customActionData.ContainsKey("LogCollection")))
                 {
                     str = customActionData["LogCollection"];
-                    if (customActionData["Region"] != null)
+                    if (customActionData.ContainsKey("Region"))
                     {
                         str2 = customActionData["Region"];
                     }
-                    if (customActionData["InstallMode"] != null)
+                    if (customActionData.ContainsKey("InstallMode"))
                     {
                         str3 = customActionData["InstallMode"];
                     }
@@ -205,10 +205,10 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
                 string str2 = "0";
                 // As in AddConfigValues, Region is taken only when LogCollection is present, so
                 // both values fall back to "0" together when it is absent.
-                if ((customActionData != null) && (customActionData["LogCollection"] != null))
+                if ((customActionData != null) && (customActionData.ContainsKey("LogCollection")))
                 {
                     str = customActionData["LogCollection"];
-                    if (customActionData["Region"] != null)
+                    if (customActionData.ContainsKey("Region"))
                     {
                         str2 = customActionData["Region"];
                     }

@@ -51,12 +51,17 @@ namespace Microsoft.Deployment.WindowsInstaller
         }
 
         /// <summary>
-        /// The value of a key, or null when the data does not hold it.
+        /// The value of a key; a key the data does not hold throws KeyNotFoundException, as in a dictionary.
         /// </summary>
         public string this[string key]
         {
-            get => _values.TryGetValue(key, out string value) ? value : null;
+            get => _values[key];
             set => _values[key] = value;
+        }
+
+        public bool ContainsKey(string key)
+        {
+            return _values.ContainsKey(key);
         }
     }
 

@@ -124,6 +124,9 @@ namespace Teltetro.Tests
             Assert.Equal(ActionResult.Success, CustomActions.RollBackPrinter(InstallSession()));
 
             Assert.Empty(SimulatedWindows.Printers);
+            CustomActions.AddPrinter(new Session());
+            Assert.Equal(ActionResult.Success, CustomActions.RollBackPrinter(new Session()));
+            Assert.Empty(SimulatedWindows.Printers);
         }
     }
 }
