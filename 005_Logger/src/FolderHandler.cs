@@ -145,10 +145,8 @@ namespace Logger
                 }
                 foreach (string file in fileList)
                 {
-                    // The destination path is built by text replacement of the source prefix, so
-                    // sourceFolderPath must match the enumerated paths exactly, including case and
-                    // trailing separator.
-                    File.Copy(file, file.Replace(sourceFolderPath, destinationFolderPath), true);
+                    // Only top-level files are listed, so each keeps its file name in the destination.
+                    File.Copy(file, Path.Combine(destinationFolderPath, Path.GetFileName(file)), true);
                 }
                 return true;
             }

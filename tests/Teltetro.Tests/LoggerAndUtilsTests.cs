@@ -80,6 +80,13 @@ namespace Teltetro.Tests
             Assert.Equal("driver", File.ReadAllText(Path.Combine(renamed, "setup.inf")));
             Assert.False(FolderHandler.IsDirectoryExists(copy));
 
+            // A relative source whose name is also in its file's name.
+            string relative = Guid.NewGuid().ToString("N");
+            Assert.True(FolderHandler.CreateDirectory(relative));
+            FileHandler.GenerateTxtFile(relative + ".inf", relative, "relative");
+            Assert.True(FolderHandler.CopyDirectory(relative, copy));
+            Assert.Equal("relative", File.ReadAllText(Path.Combine(copy, relative + ".inf")));
+            Assert.True(FolderHandler.DeleteDirectory(relative));
             Assert.True(FolderHandler.DeleteDirectory(root));
         }
 
