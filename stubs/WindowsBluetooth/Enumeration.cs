@@ -41,6 +41,16 @@ namespace Windows.Devices.Enumeration
         Failed
     }
 
+    [Flags]
+    public enum DevicePairingKinds
+    {
+        None = 0,
+        ConfirmOnly = 1,
+        DisplayPin = 2,
+        ProvidePin = 4,
+        ConfirmPinMatch = 8
+    }
+
     public enum DeviceUnpairingResultStatus
     {
         Unpaired,
@@ -81,11 +91,33 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// Pairing that the application confirms itself.
+    /// Pairing that the application confirms itself: the device pairs only when a
+    /// PairingRequested handler accepts the request.
     /// </summary>
     public sealed class DeviceInformationCustomPairing
     {
+        private readonly DeviceInformationPairing _pairing;
+
+        internal DeviceInformationCustomPairing(DeviceInformationPairing pairing)
+        {
+            _pairing = pairing;
+        }
+
         public event TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> PairingRequested;
+
+        public IAsyncOperation<DevicePairingResult> PairAsync(DevicePairingKinds pairingKindsSupported)
+        {
+            if (!_pairing.IsPaired)
+            {
+                var request = new DevicePairingRequestedEventArgs();
+                PairingRequested?.Invoke(this, request);
+                if (!request.IsAccepted)
+                {
+                    return AsyncOperation<DevicePairingResult>.FromResult(new DevicePairingResult(DevicePairingResultStatus.Failed));
+                }
+            }
+            return _pairing.PairAsync();
+        }
     }
 
     /// <summary>
@@ -98,7 +130,7 @@ namespace Windows.Devices.Enumeration
         internal DeviceInformationPairing(SimulatedPrinter printer)
         {
             _printer = printer;
-            Custom = new DeviceInformationCustomPairing();
+            Custom = new DeviceInformationCustomPairing(this);
         }
 
         public bool IsPaired => _printer.IsPaired;

@@ -14,6 +14,11 @@ namespace Teltetro.Tests
 {
     public class CommunicationTests
     {
+        private sealed class FailingStartTask : GetDeviceInfoTask
+        {
+            protected override void OnStart() => throw new InvalidOperationException("no request");
+        }
+
         private static async Task<BleCommunicationService> ConnectAsync(SimulatedPrinter printer)
         {
             var connection = new BluetoothLeConnection();
@@ -74,6 +79,22 @@ namespace Teltetro.Tests
             Assert.True(sequentialManager.ExecuteTask(new GetFunctionVersionInfoTask()));
             Assert.True(sequentialManager.IsBusy);
             Assert.False(sequentialManager.ExecuteTask(new GetDeviceInfoTask()));
+        }
+
+        [Fact]
+        public async Task SequentialManagerStaysFreeAfterFinishedOrFailingTask()
+        {
+            SimulatedPrinter printer = TestPrinter.InRange();
+            var sequentialManager = new SequentialBleManager(await ConnectAsync(printer));
+            var finished = new TaskCompletionSource<bool>();
+            sequentialManager.TaskCompleted += (task, success, response) => finished.TrySetResult(success);
+            var functionVersion = new GetFunctionVersionInfoTask();
+            Assert.True(sequentialManager.ExecuteTask(functionVersion));
+            Assert.True(await finished.Task);
+
+            Assert.False(sequentialManager.ExecuteTask(functionVersion));
+            Assert.True(sequentialManager.ExecuteTask(new FailingStartTask()));
+            Assert.False(sequentialManager.IsBusy);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BluetoothStandIn;
+using TelneVik.Core.Communication;
 using TelneVik.Core.Data;
 using TelneVik.Manager;
 using TelneVik.Tasks;
@@ -63,6 +64,9 @@ namespace Teltetro.Tests
             Assert.True(await Within(manager.PairAndConnectAsync(device), 30000));
             Assert.True(printer.IsPaired);
             Assert.True(manager.IsConnected);
+
+            printer.PowerOff();
+            Assert.False(await Within(BlePairingService.EnsurePairedAsync(device.DeviceInformation)));
         }
 
         [Fact]
@@ -90,6 +94,10 @@ namespace Teltetro.Tests
 
             Assert.True(success);
             Assert.False(info.IsPrintFunctionAvailable);
+            var unanswered = new GetFunctionVersionInfoTask();
+            unanswered.HandleResponse(null);
+            Assert.True(unanswered.IsFinished);
+            Assert.False(unanswered.IsSuccess);
         }
 
         [Fact]

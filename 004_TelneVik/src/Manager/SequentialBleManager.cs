@@ -65,6 +65,14 @@ namespace TelneVik.Manager
                 return false;
             }
 
+            // A finished task cannot start again and would never report finishing, so it is
+            // refused before the manager turns busy.
+            if (task.IsFinished)
+            {
+                RalvaVo.Warn($"[Manager] Cannot execute {task.Type} - already finished", nameof(ExecuteTask));
+                return false;
+            }
+
             // Busy state and the current task are set before Start, because Start may call
             // OnTaskRequestSend straight away, and that request is checked against _currentTask.
             _isLoading = true;
@@ -72,7 +80,17 @@ namespace TelneVik.Manager
             task.SetListener(this);
 
             RalvaVo.Debug($"[Manager] Starting task: {task.Type}", nameof(ExecuteTask));
-            task.Start();
+            try
+            {
+                task.Start();
+            }
+            catch (Exception ex)
+            {
+                // A start that throws ends the task as failed, as a failed send does, so the
+                // manager is free again.
+                RalvaVo.Error($"[Manager] Task start error: {ex.Message}", nameof(ExecuteTask));
+                task.HandleTimeout();
+            }
             return true;
         }
 

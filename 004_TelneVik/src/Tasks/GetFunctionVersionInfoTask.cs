@@ -50,20 +50,27 @@ namespace TelneVik.Tasks
             catch (Exception e)
             {
                 RalvaVo.Error(e.Message);
-                // Rethrows after logging, so the caller of OnResponse gets the exception instead
-                // of a failed task.
+                // Rethrows after logging; OnResponse then ends the task as failed.
                 throw;
             }
 
         }
 
         /// <summary>
-        /// There is no status or null check here, so a null response or null payload throws from
-        /// the parser.
+        /// A missing response, or one whose payload the parser cannot read, ends the task as failed.
         /// </summary>
         protected override bool OnResponse(BleResponse response)
         {
-            FetchedFunctionVersionInfo = ParseFunctionVersion(response.Payload);
+            try
+            {
+                FetchedFunctionVersionInfo = ParseFunctionVersion(response.Payload);
+            }
+            catch (Exception ex)
+            {
+                RalvaVo.Error($"GetFunctionVersionInfoTask: Error parsing response - {ex.Message}");
+                Finish(false, response);
+                return false;
+            }
             // A single response completes the task.
             return true;
         }

@@ -62,18 +62,30 @@ namespace TelneVik.Core.Communication
 
             for (int i = 0; i < PAIR_RETRY_COUNT; i++)
             {
-                DevicePairingResult result = await deviceInfo.Pairing.PairAsync();
+                // Custom pairing raises PairingRequested, which the handler accepts.
+                DevicePairingResult result = customPairing != null
+                    ? await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly)
+                    : await deviceInfo.Pairing.PairAsync();
 
-                if (customPairing != null)
+                if (result.Status == DevicePairingResultStatus.Paired || result.Status == DevicePairingResultStatus.AlreadyPaired)
                 {
-                    customPairing.PairingRequested -= PairingRequestedHandler;
+                    if (customPairing != null)
+                    {
+                        customPairing.PairingRequested -= PairingRequestedHandler;
+                    }
+
+                    return true;
                 }
 
-                return true;
+                await Task.Delay(PAIR_RETRY_DELAY_MS);
+            }
+
+            if (customPairing != null)
+            {
+                customPairing.PairingRequested -= PairingRequestedHandler;
             }
 
             return false;
-            
         }
 
         public static async Task<BluetoothLEDevice> CreateConnectedDeviceAsync(DeviceInformation deviceInfo)
@@ -91,6 +103,7 @@ namespace TelneVik.Core.Communication
                     return bluetoothLeDevice;
 
                 await Task.Delay(PAIR_RETRY_DELAY_MS);
+                bluetoothLeDevice?.Dispose();
                 bluetoothLeDevice = null;
             }
 

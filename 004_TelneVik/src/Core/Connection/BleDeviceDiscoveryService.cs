@@ -73,7 +73,8 @@ namespace TelneVik.Core.Connection
                 {
                     EnsureDeviceCollections();
                     // Both maps are emptied on every start, so results from a previous scan are
-                    // never mixed in.
+                    // never mixed in; their device objects are released.
+                    DisposeDevices();
                     _discoveredDevices.Clear();
                     _activeDevices.Clear();
                 }
@@ -159,7 +160,10 @@ namespace TelneVik.Core.Connection
 
             // A linear scan that returns the first match; devices sharing a name make the result
             // arbitrary.
-            return _discoveredDevices.Values.FirstOrDefault(d => d.Name == deviceName);
+            lock (_discoveryLock)
+            {
+                return _discoveredDevices.Values.FirstOrDefault(d => d.Name == deviceName);
+            }
         }
 
         /// <summary>
@@ -172,8 +176,11 @@ namespace TelneVik.Core.Connection
                 return null;
             }
 
-            _discoveredDevices.TryGetValue(deviceId, out BleDeviceDto? device);
-            return device;
+            lock (_discoveryLock)
+            {
+                _discoveredDevices.TryGetValue(deviceId, out BleDeviceDto? device);
+                return device;
+            }
         }
 
         /// <summary>
@@ -181,8 +188,12 @@ namespace TelneVik.Core.Connection
         /// </summary>
         public List<BleDeviceDto> GetAllDiscoveredDevices()
         {
-            // A snapshot copy, so callers can iterate while the watcher changes the maps.
-            return new List<BleDeviceDto>(_discoveredDevices.Values);
+            // A snapshot copy taken under the lock, so callers can iterate while the watcher
+            // changes the maps.
+            lock (_discoveryLock)
+            {
+                return new List<BleDeviceDto>(_discoveredDevices.Values);
+            }
         }
 
         /// <summary>
@@ -190,7 +201,10 @@ namespace TelneVik.Core.Connection
         /// </summary>
         public List<BleDeviceDto> GetActiveDevices()
         {
-            return new List<BleDeviceDto>(_activeDevices.Values);
+            lock (_discoveryLock)
+            {
+                return new List<BleDeviceDto>(_activeDevices.Values);
+            }
         }
 
         /// <summary>
@@ -198,10 +212,13 @@ namespace TelneVik.Core.Connection
         /// </summary>
         public void ClearDevices()
         {
-            // Cleared without the lock and without disposing the BluetoothLEDevice instances held
-            // by the DTOs.
-            _discoveredDevices.Clear();
-            _activeDevices.Clear();
+            // The BluetoothLEDevice instances held by the DTOs are released with them.
+            lock (_discoveryLock)
+            {
+                DisposeDevices();
+                _discoveredDevices.Clear();
+                _activeDevices.Clear();
+            }
             Logger.RalvaVo.Debug("[Discovery] All devices cleared");
         }
 
@@ -248,9 +265,12 @@ namespace TelneVik.Core.Connection
                 // The ID check skips a second FromIdAsync for a device that is already stored. A
                 // conversion still in flight is not yet in the dictionary, so a duplicate Added
                 // can start a second conversion.
-                if (_discoveredDevices.ContainsKey(deviceInfo.Id))
+                lock (_discoveryLock)
                 {
-                    return; // Already known — skip redundant conversion
+                    if (_discoveredDevices.ContainsKey(deviceInfo.Id))
+                    {
+                        return; // Already known — skip redundant conversion
+                    }
                 }
 
                 Logger.RalvaVo.Debug($"[Discovery] Device added: {deviceInfo.Name} ({deviceInfo.Id})");
@@ -274,7 +294,13 @@ namespace TelneVik.Core.Connection
                     return;
                 }
 
-                if (!_discoveredDevices.TryGetValue(deviceInfoUpdate.Id, out BleDeviceDto? device))
+                BleDeviceDto? device;
+                bool known;
+                lock (_discoveryLock)
+                {
+                    known = _discoveredDevices.TryGetValue(deviceInfoUpdate.Id, out device);
+                }
+                if (!known)
                 {
                     // Device wasn't known yet — try to resolve it as a new device
                     // instead of silently dropping the update.
@@ -288,12 +314,17 @@ namespace TelneVik.Core.Connection
                 Logger.RalvaVo.Debug($"[Discovery] Device updated: {device.Name}");
                 UpdateDeviceProperties(device, deviceInfoUpdate);
 
-                // Update active devices list
+                // Update active devices list; the map is written under the lock, as in
+                // ConvertAndStoreDeviceAsync.
                 if (device.SignalStrength < 0 && device.IsConnectable)
                 {
-                    if (!_activeDevices.ContainsKey(deviceInfoUpdate.Id))
+                    bool becameActive;
+                    lock (_discoveryLock)
                     {
-                        _activeDevices[deviceInfoUpdate.Id] = device;
+                        becameActive = _activeDevices.TryAdd(deviceInfoUpdate.Id, device);
+                    }
+                    if (becameActive)
+                    {
                         Logger.RalvaVo.Debug($"[Discovery] Device became active: {device.Name} (RSSI: {device.SignalStrength})");
                         // DeviceFound means "became active", not "was added", so the UI may see it
                         // first from an update rather than from Added.
@@ -302,6 +333,14 @@ namespace TelneVik.Core.Connection
                     else
                     {
                         Logger.RalvaVo.Debug($"[Discovery] Active device updated: {device.Name} (RSSI: {device.SignalStrength})");
+                    }
+                }
+                else
+                {
+                    // A device that is no longer connectable or has lost its signal is not active.
+                    lock (_discoveryLock)
+                    {
+                        _activeDevices.Remove(deviceInfoUpdate.Id);
                     }
                 }
             }
@@ -354,25 +393,29 @@ namespace TelneVik.Core.Connection
 
                 BleDeviceDto? device = null;
 
-                // Remove from both collections and save the device for notification
-                if (_discoveredDevices.TryGetValue(deviceInfoUpdate.Id, out BleDeviceDto? foundDevice))
+                // Remove from both collections, under the lock that guards their writes, and save
+                // the device for notification
+                lock (_discoveryLock)
                 {
-                    device = foundDevice;
-                    _discoveredDevices.Remove(deviceInfoUpdate.Id);
-                    Logger.RalvaVo.Debug($"[Discovery] Device removed from discovered: {foundDevice.Name}");
-                }
-
-                // A device is looked up in both maps independently. The active entry is normally
-                // the same object as the discovered one, so the discovered copy is preferred for
-                // the notification.
-                if (_activeDevices.TryGetValue(deviceInfoUpdate.Id, out BleDeviceDto? activeDev))
-                {
-                    if (device == null)
+                    if (_discoveredDevices.TryGetValue(deviceInfoUpdate.Id, out BleDeviceDto? foundDevice))
                     {
-                        device = activeDev;
+                        device = foundDevice;
+                        _discoveredDevices.Remove(deviceInfoUpdate.Id);
+                        Logger.RalvaVo.Debug($"[Discovery] Device removed from discovered: {foundDevice.Name}");
                     }
-                    _activeDevices.Remove(deviceInfoUpdate.Id);
-                    Logger.RalvaVo.Debug($"[Discovery] Device removed from active: {activeDev.Name}");
+
+                    // A device is looked up in both maps independently. The active entry is normally
+                    // the same object as the discovered one, so the discovered copy is preferred for
+                    // the notification.
+                    if (_activeDevices.TryGetValue(deviceInfoUpdate.Id, out BleDeviceDto? activeDev))
+                    {
+                        if (device == null)
+                        {
+                            device = activeDev;
+                        }
+                        _activeDevices.Remove(deviceInfoUpdate.Id);
+                        Logger.RalvaVo.Debug($"[Discovery] Device removed from active: {activeDev.Name}");
+                    }
                 }
 
                 if (device != null)
@@ -474,6 +517,7 @@ namespace TelneVik.Core.Connection
                 if (dto == null)
                 {
                     Logger.RalvaVo.Debug($"[Discovery] DTO creation failed for {deviceName}");
+                    bleDevice.Dispose();
                     return;
                 }
 
@@ -486,7 +530,16 @@ namespace TelneVik.Core.Connection
                 {
                     EnsureDeviceCollections();
                     // Indexer assignment, not Add, so a second conversion for the same ID (from
-                    // both Added and an unknown Updated) replaces the entry instead of throwing.
+                    // both Added and an unknown Updated) replaces the entry instead of throwing; the
+                    // entry it replaces releases its device, and an active entry takes the new one.
+                    if (_discoveredDevices.TryGetValue(deviceId, out BleDeviceDto? previous))
+                    {
+                        previous.BluetoothLEDevice?.Dispose();
+                        if (_activeDevices.ContainsKey(deviceId))
+                        {
+                            _activeDevices[deviceId] = dto;
+                        }
+                    }
                     _discoveredDevices[deviceId] = dto;
                     Logger.RalvaVo.Debug(
                         $"[Discovery] BLE device converted: {dto.Name} " +
@@ -560,6 +613,17 @@ namespace TelneVik.Core.Connection
             {
                 bool isConnectable = (bool)connectableObj;
                 device.IsConnectable = isConnectable;
+            }
+        }
+
+        /// <summary>
+        /// Releases the device objects of the stored devices; called under the lock before the maps are cleared.
+        /// </summary>
+        private void DisposeDevices()
+        {
+            foreach (BleDeviceDto device in _discoveredDevices.Values)
+            {
+                device.BluetoothLEDevice?.Dispose();
             }
         }
 

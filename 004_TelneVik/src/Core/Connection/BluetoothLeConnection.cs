@@ -153,6 +153,17 @@ namespace TelneVik.Core.Connection
                 // Unsubscribe from previous device's ConnectionStatusChanged event
                 DetachConnectionMonitoring();
 
+                // A session, service and notification handler left by an earlier attempt are
+                // released before discovery replaces them.
+                if (_rxCharacteristic != null)
+                {
+                    _rxCharacteristic.ValueChanged -= OnRxCharacteristicValueChanged;
+                }
+                _session?.Dispose();
+                _session = null;
+                _service?.Dispose();
+                _service = null;
+
                 _device = device;
 
                 // Step 1: Find the GATT service
