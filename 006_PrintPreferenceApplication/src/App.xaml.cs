@@ -61,6 +61,7 @@ namespace PrintPreferenceApplication
                     Logger.RalvaVo.Error(_configurationFileWriteError, "OnStartup");
                     MessageBox.Show(_configurationFileWriteError);
                     Application.Current.Shutdown();
+                    return;
                 }
             }
             else
@@ -70,6 +71,7 @@ namespace PrintPreferenceApplication
                     Logger.RalvaVo.Error(_configurationFileReadError, "OnStartup");
                     MessageBox.Show(_configurationFileReadError);
                     Application.Current.Shutdown();
+                    return;
                 }
             }
 
@@ -81,6 +83,7 @@ namespace PrintPreferenceApplication
                     Logger.RalvaVo.Error(_configurationFileWriteError, "OnStartup");
                     MessageBox.Show(_configurationFileWriteError);
                     Application.Current.Shutdown();
+                    return;
                 }
             }
             else
@@ -90,6 +93,7 @@ namespace PrintPreferenceApplication
                     Logger.RalvaVo.Error(_configurationFileReadError, "OnStartup");
                     MessageBox.Show(_configurationFileReadError);
                     Application.Current.Shutdown();
+                    return;
                 }
             }
 

@@ -102,7 +102,8 @@ namespace PrintPreferenceApplication
 			this
 			.Bind(ViewModel,
 				vm => vm.TabIndex,
-				view => view.MainNavigationTabControl.SelectedIndex);
+				view => view.MainNavigationTabControl.SelectedIndex)
+				.DisposeWith(disposableRegistration);
 		}
 
 		/// <summary>

@@ -53,13 +53,15 @@ namespace PrintPreferenceApplication.View
               .DisposeWith(disposableRegistration);
 
             // Runs on each IsSearching change, and the subscription ends when the view
-            // deactivates.
+            // deactivates. Each change replaces the label binding, and the one it replaces is
+            // disposed.
+            var searchLabelBinding = new SerialDisposable().DisposeWith(disposableRegistration);
             this.ViewModel.WhenAnyValue(vm => vm.IsSearching)
                 .Subscribe(isSearching =>
                 {
                     // The label is chosen only from isSearching. The bound PrinterSearch value is
                     // ignored.
-                    this.OneWayBind(ViewModel, vm => vm.PrinterSearch, view => view.PrinterSearchButton.Content, ExecutionStatus =>
+                    searchLabelBinding.Disposable = this.OneWayBind(ViewModel, vm => vm.PrinterSearch, view => view.PrinterSearchButton.Content, ExecutionStatus =>
                     {
                         var content = isSearching ? ResourceLoader.GetStringResource("PrinterStopSearch") : ResourceLoader.GetStringResource("PrinterSearch");
                         ExecutionStatus = content;

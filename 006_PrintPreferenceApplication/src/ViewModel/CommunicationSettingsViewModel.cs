@@ -282,32 +282,28 @@ namespace PrintPreferenceApplication.ViewModel
         /// <param name="device">Available bluetooth device instance</param>
         private void BluetoothSearchResponse(BleDeviceModel device)
         {
-            // Device events may arrive from a non-UI thread. The lookup is done under the lock,
-            // but the add or remove runs later on the dispatcher, so two quick events for the same
-            // Id can both see no entry.
-            lock (_syncLock)
+            // Device events may arrive from a non-UI thread. The lookup and the add or remove run
+            // together on the dispatcher, so the list is only read and changed on the UI thread
+            // and two quick events for the same Id are applied one after the other.
+            Application.Current.Dispatcher.BeginInvoke(
+            new Action(() =>
             {
-                var existingDevice =
-                        PrinterDeviceDiscovered.FirstOrDefault(item => item.Id == device.Id);
-                // A new device is added only if it is not marked deleted. A removal notice is
-                // applied only to a device already in the list; other combinations are ignored.
-                if (existingDevice is null && !device.IsDeleted)
+                lock (_syncLock)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                    new Action(() =>
+                    var existingDevice =
+                            PrinterDeviceDiscovered.FirstOrDefault(item => item.Id == device.Id);
+                    // A new device is added only if it is not marked deleted. A removal notice is
+                    // applied only to a device already in the list; other combinations are ignored.
+                    if (existingDevice is null && !device.IsDeleted)
                     {
                         PrinterDeviceDiscovered.Add(device);
-                    }));
-                }
-                else if (existingDevice != null && device.IsDeleted)
-                {
-                    Application.Current.Dispatcher.BeginInvoke(
-                    new Action(() =>
+                    }
+                    else if (existingDevice != null && device.IsDeleted)
                     {
                         PrinterDeviceDiscovered.Remove(existingDevice);
-                    }));
+                    }
                 }
-            }
+            }));
         }
 
         /// <summary>
@@ -316,10 +312,10 @@ namespace PrintPreferenceApplication.ViewModel
         /// <param name="isReconnectionRequested"> Flag to check whether reconnection is requested or not</param>
         private async void Reconnection_Request(bool isReconnectionRequested)
         {
-            if (isReconnectionRequested)
+            // A reconnection request reuses the current device, so without one there is nothing to
+            // reconnect.
+            if (isReconnectionRequested && _currentConnectedDevice != null)
             {
-                // A reconnection request reuses the current device. If none is connected, null is
-                // passed to ConnectPrinter.
                 await ConnectPrinter(_currentConnectedDevice);
             }
         }
@@ -377,7 +373,6 @@ namespace PrintPreferenceApplication.ViewModel
             if (!isSucceed)
             {
                 _bluetoothCommunicationService.SetApplicationBleState(ApplicationState.DeviceDisconnected);
-                IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
                 bluetoothDevice.IsPrinterDriverConnected = false;
                 ConnectedDeviceName = ResourceLoader.GetStringResource("NoDeviceConnected");
                 _printService.FilmRemaining = -1;
@@ -400,6 +395,8 @@ namespace PrintPreferenceApplication.ViewModel
                 {
                     item.IsPrinterDriverConnected = false;
                 }
+                // Computed after the entries are cleared, so the button follows the list.
+                IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
                 // The failure is reported to the server only when log collection is enabled for
                 // the region.
                 if (ConfigManager.RegionData.isLogCollection)
@@ -499,6 +496,7 @@ namespace PrintPreferenceApplication.ViewModel
                     break;
                 default:
                     ErrorMessageKey = "UnknownError";
+                    _errorCode = abnormalSystemError.ToString();
                     ShowDE002ErrorMessageBox(popUpWindow, ErrorMessageKey);
                     _bluetoothCommunicationService.InvokeSpinnerVisibilityEvent(false);
                     break;
@@ -541,8 +539,7 @@ namespace PrintPreferenceApplication.ViewModel
         /// <param name="ErrorMessageKey">Error key which has to be append to the popup message.</param>
         private void PrepareErrorMessageBoxDetails(PopUpWindow popUpWindow, string ErrorMessageKey)
         {
-            // _errorCode is set only in the UnableToConnect case. Other messages show whatever
-            // code was stored before, or an empty one.
+            // _errorCode holds the code of the error being shown.
             _userNotifier.SetPopUpMessage(ResourceLoader.GetStringResource(ErrorMessageKey) + Environment.NewLine + Environment.NewLine +
                             ResourceLoader.GetStringResource("Error") + " : " + _errorCode);
             popUpWindow.Owner = _parentWindow;

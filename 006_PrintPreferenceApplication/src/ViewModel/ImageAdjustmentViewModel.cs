@@ -27,7 +27,7 @@ namespace PrintPreferenceApplication.ViewModel
         private ImageProcLib _imageProcLib = new ImageProcLib();
         private readonly IUnityContainer _container = Utils.ContainerAccessor.GetContainer();
 
-        public bool IsSpinnerVisible { get; set; } = true;
+        [Reactive] public bool IsSpinnerVisible { get; set; } = true;
 
         /// <summary>
         /// Slider values start from the stored configuration, so a session opens with the last
