@@ -77,9 +77,8 @@ namespace BluetoothLibrary
                 StateManager.IsPrinterDeviceConnected = isPrinterDriverConnected;
                 StateManager.BluetoothDeviceId = bluetoothDeviceId;
 
-                // The version copy, radio subscription and the "initialized" log all sit inside
-                // this check, so passing null functionVersionInfos skips the PC Bluetooth
-                // subscription.
+                // Only the version copy sits inside this check; the PC Bluetooth subscription runs
+                // even when functionVersionInfos is null, so s_Radio is set for the device search.
                 if (functionVersionInfos != null) {
 
                     List<FunctionVersionInfoDto> functionVersionInfoDtos = new List<FunctionVersionInfoDto>();
@@ -97,14 +96,14 @@ namespace BluetoothLibrary
 
                 StateManager.FunctionVersionInfos = functionVersionInfoDtos;
 
+                }
+
                 // Runs the async subscription on the thread pool and blocks until it ends, which
                 // avoids a deadlock on a caller's synchronization context.
                 Task.Run(() => EnableNotificationForPCBluetoothStatus()).Wait();
 
 
                 RalvaVo.Debug("Initialized BLE module", "InitializeBLE");                
-
-                }
             }
             catch(Exception ex)
             {
@@ -163,12 +162,17 @@ namespace BluetoothLibrary
         public static void GetPrinterInformation(ConnectionResponse connectResponse)
         {
             // A fresh event is created per call; the request thread is expected to Set it once the
-            // printer information is in StateManager. Until then the calling thread blocks with no
-            // timeout.
+            // printer information is in StateManager. Until then the calling thread blocks, for at
+            // most s_ResponseTimeInterval; without an answer the printer is reported as silent.
             autoResetEvent = new AutoResetEvent(false);
             Thread getBatteryStatus = new Thread(() => DataAccess.SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.ManufactureName));
             getBatteryStatus.Start();
-            autoResetEvent.WaitOne();
+            if (!autoResetEvent.WaitOne(CommonConstants.s_ResponseTimeInterval))
+            {
+                RalvaVo.Error("Printer information was not received.", "GetPrinterInformation");
+                AbnormalSystemResponse(AbnormalSystemError.NoResponseFromPrinter, StateManager.bluetoothDeviceDto);
+                return;
+            }
 
              // Runs only after the wait above, so the callback sees the device data stored by the
              // request.
@@ -319,8 +323,12 @@ namespace BluetoothLibrary
                     // Set before the thread starts so the watcher's loop condition is already true
                     // on its first check.
                     StateManager.IsDeviceInformationWatcherStarted = true;
-                    DeviceInformationReader = new Thread(() => DeviceInformationWatcher());
-                    DeviceInformationReader.Start();
+                    // A watcher still running from an earlier connection goes on for this one.
+                    if (DeviceInformationReader == null || !DeviceInformationReader.IsAlive)
+                    {
+                        DeviceInformationReader = new Thread(() => DeviceInformationWatcher());
+                        DeviceInformationReader.Start();
+                    }
 
                     return true;
 
@@ -356,12 +364,15 @@ namespace BluetoothLibrary
             RalvaVo.Debug("Connection status changed to " + bluetoothLEDevice.ConnectionStatus.ToString(), "BluetoothLEDevice_ConnectionStatusChanged");
 
             // Only status changes from the current device that leave the Connected state are
-            // handled. Events from an earlier device object, or a reconnect, are ignored.
-            if (StateManager.bluetoothDeviceDto.BluetoothLEDevice == bluetoothLEDevice && bluetoothLEDevice.ConnectionStatus != BluetoothConnectionStatus.Connected) 
+            // handled. Events from an earlier device object, or a reconnect, are ignored. Until
+            // notifications are enabled the stored device is not set, and the device being
+            // connected stands for it.
+            BluetoothDeviceDto currentDevice = StateManager.bluetoothDeviceDto ?? connectedDevice;
+            if (currentDevice?.BluetoothLEDevice == bluetoothLEDevice && bluetoothLEDevice.ConnectionStatus != BluetoothConnectionStatus.Connected) 
             {
                 // Cleanup runs only when the stored Id matches the device id; the disconnect error
                 // is raised in either case.
-                if (StateManager.bluetoothDeviceDto.Id == bluetoothLEDevice.DeviceId)
+                if (currentDevice.Id == bluetoothLEDevice.DeviceId)
                 {
                     // Blocks the event thread until unpairing finishes, so the error callback
                     // below fires only after cleanup.
@@ -372,7 +383,7 @@ namespace BluetoothLibrary
                     }
                 }
 
-                AbnormalSystemResponse(AbnormalSystemError.PrinterDisconnected, StateManager.bluetoothDeviceDto);
+                AbnormalSystemResponse(AbnormalSystemError.PrinterDisconnected, currentDevice);
             }
         }
 

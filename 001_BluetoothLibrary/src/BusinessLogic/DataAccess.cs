@@ -45,6 +45,7 @@ namespace BluetoothLibrary.BusinessLogic
                 {
                     RalvaVo.Error(BluetoothManager.connectedDevice?.Name + " device is not connected.Error:DE002");
                     BluetoothManager.AbnormalSystemResponse(global::Utils.AbnormalSystemError.BleDeviceDisconnected, bluetoothDeviceDTO);
+                    return;
                 }
 
                 // requestGattCharacteristic is null until

@@ -68,9 +68,10 @@ namespace BluetoothLibrary.BusinessLogic
         }
 
         /// <summary>
-        /// async void: callers cannot await it and exceptions escape only through the catch below.
+        /// Callers that need the unpair to finish await the returned task; failures stay inside
+        /// the catch below.
         /// </summary>
-        public static async void DisconnectAndRemoveDeviceAsync(DeviceInformation pairedDeviceInformation)
+        public static async Task DisconnectAndRemoveDeviceAsync(DeviceInformation pairedDeviceInformation)
         {
             try
             {
@@ -82,8 +83,8 @@ namespace BluetoothLibrary.BusinessLogic
                     Logger.RalvaVo.Debug(string.Format("Device status: {0}", unpairingResult?.Status), "DisconnectAndRemoveDeviceAsync");
                 }
 
-                //Check current connection.
-                if (StateManager.bluetoothDeviceDto != null)
+                // Only the unpaired device's own connection is marked disconnected.
+                if (StateManager.bluetoothDeviceDto != null && StateManager.bluetoothDeviceDto.Id == pairedDeviceInformation.Id)
                 {
                     StateManager.bluetoothDeviceDto.IsPrinterDriverConnected = false;
                     DataAccess.DisposeServicesOfCharacteristic();
@@ -121,9 +122,8 @@ namespace BluetoothLibrary.BusinessLogic
                     // this literal is removed.
                     if (device.Name.StartsWith("TELTETRO-2"))
                     {
-                        // Not awaited, so this method returns before the unpairs finish and they
-                        // run concurrently.
-                        DisconnectAndRemoveDeviceAsync(device);
+                        // Awaited, so the unpairs are done when this method returns.
+                        await DisconnectAndRemoveDeviceAsync(device);
                     }
                 }
             }
@@ -158,8 +158,8 @@ namespace BluetoothLibrary.BusinessLogic
                         // is unpaired.
                         if (device.Id != StateManager.bluetoothDeviceDto?.DeviceInformation.Id)
                         {
-                            // Fire-and-forget as above; completion is not observed.
-                            DisconnectAndRemoveDeviceAsync(device);
+                            // Awaited as above.
+                            await DisconnectAndRemoveDeviceAsync(device);
                         }
                     }
                 }

@@ -50,6 +50,19 @@ namespace BluetoothLibrary.Service
                 // Property strings are documented here https://msdn.microsoft.com/en-us/library/windows/desktop/ff521659(v=vs.85).aspx
                 string[] requestedProperties = { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected", "System.Devices.Aep.SignalStrength", "System.Devices.Aep.Bluetooth.Le.IsConnectable" };
 
+                // A watcher from an earlier search is stopped and its handlers detached, so only
+                // the new one scans.
+                if (deviceWatcher != null)
+                {
+                    deviceWatcher.Added -= DeviceWatcher_Added;
+                    deviceWatcher.Updated -= DeviceWatcher_Updated;
+                    deviceWatcher.Removed -= DeviceWatcher_Removed;
+                    if (deviceWatcher.Status == DeviceWatcherStatus.Started || deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+                    {
+                        deviceWatcher.Stop();
+                    }
+                }
+
                 // BT_Code: Example showing paired and non-paired in a single query.
                 string aqsAllBluetoothLEDevices = "(System.Devices.Aep.ProtocolId:=\"{bb7bb05e-5972-42b5-94fc-76eaa7084d49}\")";
 
@@ -86,30 +99,32 @@ namespace BluetoothLibrary.Service
         /// </summary>
         private void DeviceWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate deviceInfoUpdate)
         {
-            try
+            // The same lock as the other handlers, so the lists change one event at a time.
+            lock (this)
             {
-                // Protect against race condition if the task runs after the app stopped the deviceWatcher.
-                if (sender != deviceWatcher)
+                try
                 {
-                    return;
+                    // Protect against race condition if the task runs after the app stopped the deviceWatcher.
+                    if (sender != deviceWatcher)
+                    {
+                        return;
+                    }
+
+                    var bluetoothDeviceDisplay = FindBluetoothDeviceDisplay(deviceInfoUpdate.Id, activeDevices);
+
+                    if (bluetoothDeviceDisplay != null)
+                    {
+                        // Remove it from the collection.
+                        bluetoothDeviceDisplay.IsDeleted = true;
+                        activeDevices.Remove(bluetoothDeviceDisplay);
+                        searchBluetoothDevices(bluetoothDeviceDisplay);
+                    }
                 }
-
-                // This handler does not take the lock the other handlers use.
-                var bluetoothDeviceDisplay = FindBluetoothDeviceDisplay(deviceInfoUpdate.Id, activeDevices);
-
-                if (bluetoothDeviceDisplay != null)
+                catch (Exception ex)
                 {
-                    // Remove it from the collection.
-                    bluetoothDeviceDisplay.IsDeleted = true;
-                    activeDevices.Remove(bluetoothDeviceDisplay);
-                    searchBluetoothDevices(bluetoothDeviceDisplay);
+                    RalvaVo.Error(ex.Message, nameof(DeviceWatcher_Removed));
                 }
             }
-            catch (Exception ex)
-            {
-                RalvaVo.Error(ex.Message, nameof(DeviceWatcher_Removed));
-            }
-
         }
 
         /// <summary>

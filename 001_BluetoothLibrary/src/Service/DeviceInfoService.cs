@@ -29,21 +29,19 @@ namespace BluetoothLibrary.Service
         #region  Printer Support Info
 
         /// <summary>
-        /// Payloads of 8 bytes or fewer are ignored. Byte 1 holds film count in bits 0-3, operation
-        /// flag in bit 1, battery in bits 4-6 and charging in bit 7. Byte 2 holds back cover in bit
-        /// 0 and operation info in bits 4-7. Byte 3 is the exit result, byte 4 the print time, and
+        /// Payloads of 8 bytes or fewer are ignored. Byte 1 holds film count in bits 0-3, battery in
+        /// bits 4-6 and charging in bit 7. Byte 2 holds back cover in bit 0, the operation flag in
+        /// bit 1 and operation info in bits 4-7. Byte 3 is the exit result, byte 4 the print time, and
         /// bytes 5-8 the big-endian error kind.
         /// </summary>
         public static void ProcessPrinterSupportInformation(byte[] payLoad)
         {
             try
             {
-                if (payLoad.Length > 7)
+                if (payLoad.Length > 8)
                 {
                     var zero = payLoad[1];
                     var one = payLoad[2];
-                    // Film count shares byte 1 with bit 1, so the operation flag also shows up in
-                    // this value.
                     int filmRemainingCount = (zero & 0x0f);
                     StateManager.bluetoothDeviceDto.PrinterInfo.FilmRemaining = filmRemainingCount;
 
@@ -60,7 +58,7 @@ namespace BluetoothLibrary.Service
                     StateManager.bluetoothDeviceDto.PrinterInfo.BackCoverState = backCoverState;
 
                     //Printer Operation Info
-                    bool printerOperationFlg = IsnKthBitSet(zero, 1);
+                    bool printerOperationFlg = IsnKthBitSet(one, 1);
                     StateManager.bluetoothDeviceDto.PrinterInfo.PrinterOperationFlg = printerOperationFlg;
 
                     int printerOperationInfo = (one & (15 << 4)) >> 4;
@@ -75,8 +73,6 @@ namespace BluetoothLibrary.Service
                     MemoryStream stream_PrintRes = new MemoryStream(payLoad.ToArray());
                     int bytePos = 5;
                     stream_PrintRes.Position = bytePos;
-                    // With exactly 8 bytes the read stops short and the error kind is built from
-                    // the three bytes that exist plus zero.
                     stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
                     int ErrVal = byt_PrinterErrValue.GetInt(0);
                     StateManager.bluetoothDeviceDto.PrinterInfo.PrinterErrorKind = ErrVal;
@@ -197,10 +193,9 @@ namespace BluetoothLibrary.Service
                 if (!isFwVersionAvailable)
                 {
                     fwVersionInfo = fwVersionInfo.OrderBy(info => Convert.ToInt32(info.FWRevision)).ToList();
-                    // Min and Max here compare the revision strings as text, not numbers, so "9"
-                    // ranks above "10" even though the list is sorted numerically above.
-                    int MinFWRevision = Convert.ToInt32(fwVersionInfo.Min(minFw => minFw.FWRevision));
-                    int MaxFWRevision = Convert.ToInt32(fwVersionInfo.Max(maxFw => maxFw.FWRevision));
+                    // Min and Max compare the revisions as numbers, as the sort above does.
+                    int MinFWRevision = fwVersionInfo.Min(minFw => Convert.ToInt32(minFw.FWRevision));
+                    int MaxFWRevision = fwVersionInfo.Max(maxFw => Convert.ToInt32(maxFw.FWRevision));
 
                     if (deviceFwVersion >= MinFWRevision && deviceFwVersion <= MaxFWRevision)
                         isFwVersionAvailable = true;

@@ -368,10 +368,10 @@ namespace BluetoothLibrary.Service
                         break;
 
                     case VersionCheckResult.SuppotedVersion:
-                        // Each pass replaces printResponseDto, so the entry that comes last in
-                        // FunctionVersionInfos decides the result. If the list is empty, the
-                        // result stays null.
-                        foreach (var functionVersion in minMaxFunctionVersionInfos)
+                        // Only the entry for the device's firmware revision decides the result. A
+                        // revision that is supported without its own entry leaves the result null.
+                        int deviceFwVersion = Convert.ToInt32(StateManager.bluetoothDeviceDto.Version.FWRevision);
+                        foreach (var functionVersion in minMaxFunctionVersionInfos.Where(info => Convert.ToInt32(info.FWRevision) == deviceFwVersion))
                         {
                             // A required version higher than the printer's version fails the
                             // check. Equal or lower versions pass.
@@ -460,10 +460,10 @@ namespace BluetoothLibrary.Service
                     // Sort minMaxFunctionVersionInfos by FWRevision
                     minMaxFunctionVersionInfos = minMaxFunctionVersionInfos.OrderBy(info => Convert.ToInt32(info.FWRevision)).ToList();
 
-                    // Min and Max run on FWRevision as it is stored and are converted afterwards.
+                    // Min and Max compare the revisions as numbers, as the sort above does.
                     // If the list is empty, this throws and the catch below returns UnKnown.
-                    int minFwRevision = Convert.ToInt32(minMaxFunctionVersionInfos.Min(minFw => minFw.FWRevision));
-                    int maxFwRevision = Convert.ToInt32(minMaxFunctionVersionInfos.Max(maxFw => maxFw.FWRevision));
+                    int minFwRevision = minMaxFunctionVersionInfos.Min(minFw => Convert.ToInt32(minFw.FWRevision));
+                    int maxFwRevision = minMaxFunctionVersionInfos.Max(maxFw => Convert.ToInt32(maxFw.FWRevision));
 
                     if (deviceFwVersion >= minFwRevision && deviceFwVersion <= maxFwRevision)
                     {
@@ -627,7 +627,8 @@ namespace BluetoothLibrary.Service
                 await Task.Delay(1000);
 
                 // A new event is created for each job. WaitOne blocks this thread until the
-                // response handling sets the event, and there is no timeout.
+                // response handling sets the event, for at most s_ResponseTimeInterval; without an
+                // answer the job ends with an error response.
                 BluetoothManager.autoResetEvent = new AutoResetEvent(false);
 
                 Thread thread = new Thread(() =>
@@ -635,12 +636,18 @@ namespace BluetoothLibrary.Service
                     SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.ManufactureName);
                 });
                 thread.Start();
-                BluetoothManager.autoResetEvent.WaitOne();
+                if (!BluetoothManager.autoResetEvent.WaitOne(CommonConstants.s_ResponseTimeInterval))
+                {
+                    PrintResponseDto noAnswer = new PrintResponseDto() { ErrorFlag = true, Error = "No device information from the printer, unable to print." };
+                    RalvaVo.Error(noAnswer.Error, methodName: "PrintImage");
+                    _printImageResponse(noAnswer);
+                    return;
+                }
 
                 PrintResponseDto printerstatus = GetPrinterStatus();
                 // If GetPrinterStatus returned null, this check is skipped, and the next line then
                 // dereferences null. The catch turns that into the generic error response.
-                if (printerstatus != null && !StateManager.bluetoothDeviceDto.FunctionVersionInfo.IsPrintFunctionAvailable)
+                if (printerstatus != null && StateManager.bluetoothDeviceDto.FunctionVersionInfo?.IsPrintFunctionAvailable == false)
                 {
                     printerstatus = new PrintResponseDto() { ErrorFlag = true, Error = "Print function isn't available , unable to print." };
                     RalvaVo.Error(printerstatus.Error, methodName: "PrintImage");
@@ -715,15 +722,17 @@ namespace BluetoothLibrary.Service
                         // ceiling of the image length divided by it. For example, 10000 / 4096
                         // gives 2 with a remainder, so the count is 3.
                         _frameSize = GetInt(dataPayload.ToArray(), index);
-                        _iterationCount = (int)_imageLength / _frameSize;
 
-                        if ((int)_imageLength % _frameSize > 0)
-                        {
-                            _iterationCount += 1;
-                        }
-
+                        // A frame size of zero skips the job here, before it is divided by.
                         if (_frameSize != 0 && responseCode == DeviceResponseResultCode.NoError)
                         {
+                            _iterationCount = (int)_imageLength / _frameSize;
+
+                            if ((int)_imageLength % _frameSize > 0)
+                            {
+                                _iterationCount += 1;
+                            }
+
                             printResponseDto = new PrintResponseDto() { PrintProcessStatus = "Image transfer in Progress." };
                             printImageResponse(printResponseDto);
 
@@ -853,9 +862,8 @@ namespace BluetoothLibrary.Service
                         await Task.Delay(1000);
                         PrintResponseDto printerStatus = GetPrinterStatus();
 
-                        // The status is read twice. The check uses the second read, but the error
-                        // message comes from the first.
-                        if (GetPrinterStatus().CurrentPrinterStatus != PrinterStatus.Ready)
+                        // One status read serves both the check and the response.
+                        if (printerStatus.CurrentPrinterStatus != PrinterStatus.Ready)
                         {
                             RalvaVo.Error(printerStatus.Error, methodName: "ProcessPrintTask");
                             printImageResponse(printerStatus);
@@ -973,6 +981,12 @@ namespace BluetoothLibrary.Service
             catch (Exception ex)
             {
                 RalvaVo.Error($"Exception in ProcessPrintTask: {ex.Message}", methodName: "ProcessPrintTask");
+                // The caller is told of the failure, as in ProcessResponseAsync, so the job does
+                // not stall.
+                if (printImageResponse != null)
+                {
+                    SendErrorResponse(printImageResponse);
+                }
             }
         }
 
