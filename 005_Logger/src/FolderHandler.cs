@@ -145,7 +145,8 @@ namespace Logger
                 }
                 foreach (string file in fileList)
                 {
-                    // Only top-level files are listed, so each keeps its file name in the destination.
+                    // Only top-level files are listed, so each keeps its file name in the
+                    // destination.
                     File.Copy(file, Path.Combine(destinationFolderPath, Path.GetFileName(file)), true);
                 }
                 return true;

@@ -41,14 +41,9 @@ namespace Windows.Devices.Enumeration
         Failed
     }
 
-    [Flags]
     public enum DevicePairingKinds
     {
-        None = 0,
-        ConfirmOnly = 1,
-        DisplayPin = 2,
-        ProvidePin = 4,
-        ConfirmPinMatch = 8
+        ConfirmOnly = 1
     }
 
     public enum DeviceUnpairingResultStatus

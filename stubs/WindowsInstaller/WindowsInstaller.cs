@@ -51,7 +51,8 @@ namespace Microsoft.Deployment.WindowsInstaller
         }
 
         /// <summary>
-        /// The value of a key; a key the data does not hold throws KeyNotFoundException, as in a dictionary.
+        /// The value of a key; as in a dictionary, a key the data does not hold throws
+        /// KeyNotFoundException.
         /// </summary>
         public string this[string key]
         {

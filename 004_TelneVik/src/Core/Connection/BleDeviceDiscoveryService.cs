@@ -617,7 +617,8 @@ namespace TelneVik.Core.Connection
         }
 
         /// <summary>
-        /// Releases the device objects of the stored devices; called under the lock before the maps are cleared.
+        /// Releases the device objects of the stored devices; called under the lock before the
+        /// maps are cleared.
         /// </summary>
         private void DisposeDevices()
         {
