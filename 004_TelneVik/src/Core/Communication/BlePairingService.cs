@@ -60,32 +60,33 @@ namespace TelneVik.Core.Communication
                 customPairing.PairingRequested += PairingRequestedHandler;
             }
 
-            for (int i = 0; i < PAIR_RETRY_COUNT; i++)
+            try
             {
-                // Custom pairing raises PairingRequested, which the handler accepts.
-                DevicePairingResult result = customPairing != null
-                    ? await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly)
-                    : await deviceInfo.Pairing.PairAsync();
-
-                if (result.Status == DevicePairingResultStatus.Paired || result.Status == DevicePairingResultStatus.AlreadyPaired)
+                for (int i = 0; i < PAIR_RETRY_COUNT; i++)
                 {
-                    if (customPairing != null)
+                    // Custom pairing raises PairingRequested, which the handler accepts.
+                    DevicePairingResult result = customPairing != null
+                        ? await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly)
+                        : await deviceInfo.Pairing.PairAsync();
+
+                    if (result.Status == DevicePairingResultStatus.Paired || result.Status == DevicePairingResultStatus.AlreadyPaired)
                     {
-                        customPairing.PairingRequested -= PairingRequestedHandler;
+                        return true;
                     }
 
-                    return true;
+                    await Task.Delay(PAIR_RETRY_DELAY_MS);
                 }
 
-                await Task.Delay(PAIR_RETRY_DELAY_MS);
+                return false;
             }
-
-            if (customPairing != null)
+            finally
             {
-                customPairing.PairingRequested -= PairingRequestedHandler;
+                // Detached once, whichever way the attempts end.
+                if (customPairing != null)
+                {
+                    customPairing.PairingRequested -= PairingRequestedHandler;
+                }
             }
-
-            return false;
         }
 
         public static async Task<BluetoothLEDevice> CreateConnectedDeviceAsync(DeviceInformation deviceInfo)
