@@ -136,10 +136,9 @@ namespace Logger
                 {
                     return false;
                 }
-                List<string> fileList = new List<string>();
                 // Only top-level files are copied; subfolders are skipped, and an empty source
                 // returns false after the destination has already been recreated.
-                if (!GetFilesFromDirectory(sourceFolderPath, "*.*", out fileList) || fileList.Count == 0)
+                if (!GetFilesFromDirectory(sourceFolderPath, "*.*", out List<string> fileList) || fileList.Count == 0)
                 {
                     return false;
                 }

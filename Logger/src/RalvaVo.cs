@@ -8,7 +8,6 @@ using System.IO;
 using System.Reflection;
 using System;
 using System.Runtime.CompilerServices;
-using log4net.Util;
 
 namespace Logger
 {
@@ -27,7 +26,7 @@ namespace Logger
         private static List<string> _fileList;
         private const string LogConfigPath = "App.config";
         private const string DateFormat = "yyyyMMdd";
-        private const string FileAppender = "DailyFileAppender";
+        private const string FileAppenderName = "DailyFileAppender";
         /// <summary>
         /// Index 2 skips GetClassName itself and the public log method, landing on the method that
         /// called the logger.
@@ -70,10 +69,10 @@ namespace Logger
         {
             // Assumes an appender named DailyFileAppender of type FileAppender is on the root
             // logger; otherwise appender is null and the next line throws.
-            log4net.Appender.FileAppender appender = ((Hierarchy)LogManager.GetRepository()).Root.GetAppender(FileAppender) as log4net.Appender.FileAppender;
-            var directoryInfo = Path.GetDirectoryName(appender.File);
+            FileAppender appender = ((Hierarchy)LogManager.GetRepository()).Root.GetAppender(FileAppenderName) as FileAppender;
+            var logFolderPath = Path.GetDirectoryName(appender.File);
             // The file list lands in a static field, so concurrent calls share it.
-            if (FolderHandler.GetFilesFromDirectory(directoryInfo, FileType, out _fileList))
+            if (FolderHandler.GetFilesFromDirectory(logFolderPath, FileType, out _fileList))
             {
                 var presentTime = DateTime.Now;
                 foreach (string file in _fileList)
