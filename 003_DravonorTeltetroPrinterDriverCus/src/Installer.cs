@@ -193,7 +193,7 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
                 configManager = new ConfigManager();
             }
             ConfigManager.RegionData.Region = region;
-            ConfigManager.RegionData.isLogCollection = logCollection;
+            ConfigManager.RegionData.IsLogCollection = logCollection;
             if (string.IsNullOrEmpty(ConfigManager.RegionData.UserId))
             {
                 ConfigManager.RegionData.UserId = Guid.NewGuid().ToString();

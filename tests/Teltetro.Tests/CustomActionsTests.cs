@@ -72,7 +72,7 @@ namespace Teltetro.Tests
             var configManager = new ConfigManager();
             Assert.True(configManager.GetRegionConfiguration());
             Assert.Equal("2", ConfigManager.RegionData.Region);
-            Assert.True(ConfigManager.RegionData.isLogCollection);
+            Assert.True(ConfigManager.RegionData.IsLogCollection);
             Assert.NotEmpty(ConfigManager.RegionData.UserId);
             Assert.True(configManager.GetConfiguration());
             Assert.True(ConfigManager.ConfigData.IsProductLine);
@@ -88,7 +88,7 @@ namespace Teltetro.Tests
             var configManager = new ConfigManager();
             Assert.True(configManager.GetRegionConfiguration());
             Assert.Equal("0", ConfigManager.RegionData.Region);
-            Assert.False(ConfigManager.RegionData.isLogCollection);
+            Assert.False(ConfigManager.RegionData.IsLogCollection);
             Assert.Contains("Region:0", session.LogLines);
             Assert.True(configManager.GetConfiguration());
             Assert.False(ConfigManager.ConfigData.IsProductLine);

@@ -99,7 +99,7 @@ namespace Teltetro.Tests
             ConfigManager.ConfigData.ImageQuality = "1";
             ConfigManager.ConfigData.PrintSpeed = "";
             ConfigManager.RegionData.Region = "2";
-            ConfigManager.RegionData.isLogCollection = true;
+            ConfigManager.RegionData.IsLogCollection = true;
             Assert.True(configManager.SetConfiguration());
             Assert.True(configManager.SetRegionConfiguration());
             ConfigManager.ConfigData = null;
@@ -112,7 +112,7 @@ namespace Teltetro.Tests
             Assert.Equal(ConfigManager.DefaultDeviceFilterValue, ConfigManager.ConfigData.DeviceFilterValue);
             Assert.Equal(2, ConfigManager.ConfigData.FunctionVersionInfos.Count);
             Assert.Equal("2", ConfigManager.RegionData.Region);
-            Assert.True(ConfigManager.RegionData.isLogCollection);
+            Assert.True(ConfigManager.RegionData.IsLogCollection);
 
             string appConfigPath = Path.GetDirectoryName(typeof(ConfigManager).Assembly.Location) + "\\TeltetroAppConfig.xml";
             File.WriteAllText(appConfigPath, "<teltetroAppConfig><filmType>");

@@ -114,7 +114,7 @@ namespace PrintPreferenceApplication.Services
             if (success)
             {
                 StateManagingService.currentState = ProcessState.PrintDone;
-                if (ConfigManager.RegionData.isLogCollection)
+                if (ConfigManager.RegionData.IsLogCollection)
                 {
                     ServerEvents.PostPrintSuccessEvent(result.CurrentPrintCount, deviceId);
                 }
@@ -128,7 +128,7 @@ namespace PrintPreferenceApplication.Services
                 StateManagingService.currentState = ProcessState.DeviceSpecificErrorOccurred;
                 string errorCode = _telneVikService.PrinterInfo?.PrinterErrorType.ToString() ?? result?.PrintState.ToString();
                 Logger.RalvaVo.Error($"Print failed: {result?.ErrorMessage} ({errorCode})");
-                if (ConfigManager.RegionData.isLogCollection)
+                if (ConfigManager.RegionData.IsLogCollection)
                 {
                     ServerEvents.PostPrintFailureEvent(errorCode, deviceId);
                 }

@@ -118,7 +118,7 @@ namespace PrintPreferenceApplication.Services
                 // clean-up comes last.
                 Logger.RalvaVo.Error($"{device.Name}: {productError.Value}");
                 await _manager.DisconnectAsync();
-                if (ConfigManager.RegionData.isLogCollection)
+                if (ConfigManager.RegionData.IsLogCollection)
                 {
                     ServerEvents.PostConnectFailureEvent(productError.Value.ToString());
                 }

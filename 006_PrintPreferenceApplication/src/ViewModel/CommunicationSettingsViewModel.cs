@@ -399,7 +399,7 @@ namespace PrintPreferenceApplication.ViewModel
                 IsFWVersionCheckButtonEnable = PrinterDeviceDiscovered.Any(item => item.IsPrinterDriverConnected);
                 // The failure is reported to the server only when log collection is enabled for
                 // the region.
-                if (ConfigManager.RegionData.isLogCollection)
+                if (ConfigManager.RegionData.IsLogCollection)
                 {
                     ServerEvents.PostConnectFailureEvent(AbnormalSystemError.DE002.ToString());
                 }
@@ -665,7 +665,7 @@ namespace PrintPreferenceApplication.ViewModel
         {
             // The non-short-circuit & still evaluates isCompleted, but with bool operands the
             // result is the same as &&.
-            if (ConfigManager.RegionData.isLogCollection & isCompleted)
+            if (ConfigManager.RegionData.IsLogCollection & isCompleted)
             {
                 if (_telneVikService.PrinterInfo != null && _telneVikService.DeviceInfo != null)
                 {

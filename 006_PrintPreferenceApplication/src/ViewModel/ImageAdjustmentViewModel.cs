@@ -69,7 +69,7 @@ namespace PrintPreferenceApplication.ViewModel
                 // whole number, and it is written to configuration only while save settings is
                 // checked. Processing is not triggered from the setter.
                 _cyanValue = value;
-                ConfigManager.logColrValues.logCyanValue = Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogCyanValue = Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.CyanValue = value;
@@ -87,7 +87,7 @@ namespace PrintPreferenceApplication.ViewModel
             set
             {
                 _magentaValue = value;
-                ConfigManager.logColrValues.LogMagentaValue = Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogMagentaValue = Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.MagentaValue = value;
@@ -105,7 +105,7 @@ namespace PrintPreferenceApplication.ViewModel
             set
             {
                 _yellowValue = value;
-                ConfigManager.logColrValues.LogYellowValue= Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogYellowValue= Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.YellowValue = value;
@@ -123,7 +123,7 @@ namespace PrintPreferenceApplication.ViewModel
             set
             {
                 _brightnessValue = value;
-                ConfigManager.logColrValues.LogBrightnessValue = Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogBrightnessValue = Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.BrightnessValue = value;
@@ -141,7 +141,7 @@ namespace PrintPreferenceApplication.ViewModel
             set
             {
                 _contrastValue = value;
-                ConfigManager.logColrValues.LogContrastValue = Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogContrastValue = Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.ContrastValue = value;
@@ -159,7 +159,7 @@ namespace PrintPreferenceApplication.ViewModel
             set
             {
                 _saturationValue = value;
-                ConfigManager.logColrValues.LogSaturationValue = Math.Round(value, 0);
+                ConfigManager.LogColorValues.LogSaturationValue = Math.Round(value, 0);
                 if (IsSaveSettingsChecked)
                 {
                     ConfigManager.ConfigData.SaturationValue = value;
@@ -219,12 +219,12 @@ namespace PrintPreferenceApplication.ViewModel
             PrintService.PrintImageDataReset += OnPrintImageDataReset;
             // The logged values are seeded from the stored configuration so the log is correct
             // even if no slider is moved.
-            ConfigManager.logColrValues.logCyanValue = Math.Round(_cyanValue,0);
-            ConfigManager.logColrValues.LogMagentaValue = Math.Round(_magentaValue,0);
-            ConfigManager.logColrValues.LogYellowValue = Math.Round(_yellowValue,0);
-            ConfigManager.logColrValues.LogSaturationValue = Math.Round(_saturationValue,0);
-            ConfigManager.logColrValues.LogBrightnessValue =Math.Round(_brightnessValue,0);
-            ConfigManager.logColrValues.LogContrastValue=Math.Round(_contrastValue,0);
+            ConfigManager.LogColorValues.LogCyanValue = Math.Round(_cyanValue,0);
+            ConfigManager.LogColorValues.LogMagentaValue = Math.Round(_magentaValue,0);
+            ConfigManager.LogColorValues.LogYellowValue = Math.Round(_yellowValue,0);
+            ConfigManager.LogColorValues.LogSaturationValue = Math.Round(_saturationValue,0);
+            ConfigManager.LogColorValues.LogBrightnessValue =Math.Round(_brightnessValue,0);
+            ConfigManager.LogColorValues.LogContrastValue=Math.Round(_contrastValue,0);
 
         }
 

@@ -34,10 +34,10 @@ namespace PrintPreferenceApplication.ViewModel
 
         public int LogCollectionPreference
         {
-            get => (int)(ConfigManager.RegionData.isLogCollection ? PrivacyPolicyAgreement.Agreed : PrivacyPolicyAgreement.Disagreed);
+            get => (int)(ConfigManager.RegionData.IsLogCollection ? PrivacyPolicyAgreement.Agreed : PrivacyPolicyAgreement.Disagreed);
             set
             {
-                ConfigManager.RegionData.isLogCollection = value == (int)PrivacyPolicyAgreement.Agreed;
+                ConfigManager.RegionData.IsLogCollection = value == (int)PrivacyPolicyAgreement.Agreed;
                 this.RaisePropertyChanged();
             }
         }

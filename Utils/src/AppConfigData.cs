@@ -117,7 +117,7 @@ namespace Utils
         /// <summary>
         /// Compress factor.
         /// </summary>
-        private const int CompressFactor = 1;
+        private const int DefaultCompressFactor = 1;
 
         /// <summary>
         /// Default settings checkbox.
@@ -137,32 +137,32 @@ namespace Utils
         /// <summary>
         /// Cyan value.
         /// </summary>
-        private const double CyanValue = 0;
+        private const double DefaultCyanValue = 0;
 
         /// <summary>
         /// Magenta value.
         /// </summary>
-        private const double MagentaValue = 0;
+        private const double DefaultMagentaValue = 0;
 
         /// <summary>
         /// Yellow value.
         /// </summary>
-        private const double YellowValue = 0;
+        private const double DefaultYellowValue = 0;
 
         /// <summary>
         /// Brightness value.
         /// </summary>
-        private const double BrightnessValue = 0;
+        private const double DefaultBrightnessValue = 0;
 
         /// <summary>
         /// Contrast value.
         /// </summary>
-        private const double ContrastValue = 0;
+        private const double DefaultContrastValue = 0;
 
         /// <summary>
         /// Staturation value.
         /// </summary>
-        private const double SaturationValue = 0;
+        private const double DefaultSaturationValue = 0;
 
         /// <summary>
         /// File paths for config .
@@ -183,9 +183,9 @@ namespace Utils
             {
                 RegionData = new RegionConfigData();
             }
-            if (logColrValues == null)
+            if (LogColorValues == null)
             {
-                logColrValues = new ColorValues();
+                LogColorValues = new ColorValues();
             }
         }
 
@@ -202,12 +202,12 @@ namespace Utils
         /// <summary>
         /// Global property for color values.
         /// </summary>
-        public static ColorValues logColrValues;
+        public static ColorValues LogColorValues;
 
         /// <summary>
         /// The default FW version numbers.
         /// </summary>
-        private System.Collections.Generic.List<FunctionVersionInfo> FunctionVersionInfos = new System.Collections.Generic.List<FunctionVersionInfo>() {
+        private System.Collections.Generic.List<FunctionVersionInfo> DefaultFunctionVersionInfos = new System.Collections.Generic.List<FunctionVersionInfo>() {
             new FunctionVersionInfo {
                 FWRevision = "F00F",
                 DeviceInfoVersion = 0,
@@ -232,14 +232,14 @@ namespace Utils
             ConfigData.ImageQuality = DefaultImageQuality;
             ConfigData.PrintSpeed = DefaultPrintSpeed;
             ConfigData.PrintDirection = DefaultPrintDirection;
-            ConfigData.CompressFactor = CompressFactor;
-            ConfigData.CyanValue = CyanValue;
-            ConfigData.MagentaValue = MagentaValue;
-            ConfigData.YellowValue = YellowValue;
-            ConfigData.ContrastValue = ContrastValue;
-            ConfigData.SaturationValue = SaturationValue;
-            ConfigData.BrightnessValue = BrightnessValue;
-            ConfigData.FunctionVersionInfos = FunctionVersionInfos;
+            ConfigData.CompressFactor = DefaultCompressFactor;
+            ConfigData.CyanValue = DefaultCyanValue;
+            ConfigData.MagentaValue = DefaultMagentaValue;
+            ConfigData.YellowValue = DefaultYellowValue;
+            ConfigData.ContrastValue = DefaultContrastValue;
+            ConfigData.SaturationValue = DefaultSaturationValue;
+            ConfigData.BrightnessValue = DefaultBrightnessValue;
+            ConfigData.FunctionVersionInfos = DefaultFunctionVersionInfos;
             ConfigData.IsSaveSettingsChecked = DefaultIsSaveSettingsChecked;
             ConfigData.DeviceFilterValue = DefaultDeviceFilterValue;
             ConfigData.ImageLoadingTimeOut = DefaultImageLoadingTimeOut;
@@ -386,9 +386,9 @@ namespace Utils
             try
             {
                 System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
-                using (Stream reader = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                using (Stream writer = new FileStream(filePath, FileMode.Create, FileAccess.Write))
                 {
-                    serializer.Serialize(reader, data);
+                    serializer.Serialize(writer, data);
                 }
 
                 return true;

@@ -9,6 +9,6 @@ namespace Utils
         public string UserId { set; get; }
 
         [System.Xml.Serialization.XmlElement("logcollection")]
-        public bool isLogCollection { set; get; }
+        public bool IsLogCollection { set; get; }
     }
 }

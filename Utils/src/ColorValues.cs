@@ -2,7 +2,7 @@ namespace Utils
 {
     public class ColorValues
     {
-        public double logCyanValue { get; set; }
+        public double LogCyanValue { get; set; }
         public double LogMagentaValue { get; set; }
         public double LogYellowValue { get; set; }
         public double LogBrightnessValue { get; set; }

@@ -50,16 +50,16 @@ namespace Utils
             // "0": Rich
             // "1": Natural
             generalProps.Add("print_mode", ConfigManager.ConfigData.ImageQuality == "0" ? "rich" : "natural");
-            string currentTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + GetTimeRegion();
+            string currentTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + GetUtcOffset();
             generalProps.Add("printed_at", currentTime);
 
 
-            generalProps.Add("image_correction_brt", ConfigManager.logColrValues.LogBrightnessValue);
-            generalProps.Add("image_correction_con", ConfigManager.logColrValues.LogContrastValue);
-            generalProps.Add("image_correction_sat", ConfigManager.logColrValues.LogSaturationValue);
-            generalProps.Add("image_correction_cyan", ConfigManager.logColrValues.logCyanValue);
-            generalProps.Add("image_correction_magenta", ConfigManager.logColrValues.LogMagentaValue);
-            generalProps.Add("image_correction_yellow", ConfigManager.logColrValues.LogYellowValue);
+            generalProps.Add("image_correction_brt", ConfigManager.LogColorValues.LogBrightnessValue);
+            generalProps.Add("image_correction_con", ConfigManager.LogColorValues.LogContrastValue);
+            generalProps.Add("image_correction_sat", ConfigManager.LogColorValues.LogSaturationValue);
+            generalProps.Add("image_correction_cyan", ConfigManager.LogColorValues.LogCyanValue);
+            generalProps.Add("image_correction_magenta", ConfigManager.LogColorValues.LogMagentaValue);
+            generalProps.Add("image_correction_yellow", ConfigManager.LogColorValues.LogYellowValue);
 
             SendToServer("print_success", generalProps);
         }
@@ -114,7 +114,7 @@ namespace Utils
         /// <param name="dataProperties"></param>
         private static void SendToServer(string eventName, Object dataProperties)
         {
-            Task.Run(async () => // <- marked async
+            Task.Run(async () =>
             {
                 try
                 {
@@ -232,19 +232,17 @@ namespace Utils
             };
         }
 
-        public static string GetTimeRegion()
+        public static string GetUtcOffset()
         {
             DateTime utcNow = DateTime.UtcNow;
-
-            String currentDateTime = utcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
             TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(utcNow);
 
             string sign = offset < TimeSpan.Zero ? "-" : "+";
-            string hhOffset1 = Math.Abs(offset.Hours).ToString("00");
-            string mmOffset1 = Math.Abs(offset.Minutes).ToString("00");
+            string hoursOffset = Math.Abs(offset.Hours).ToString("00");
+            string minutesOffset = Math.Abs(offset.Minutes).ToString("00");
 
-            return sign + hhOffset1 + ":" + mmOffset1;
+            return sign + hoursOffset + ":" + minutesOffset;
         }
         #endregion
     }
