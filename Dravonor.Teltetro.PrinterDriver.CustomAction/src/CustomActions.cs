@@ -1,9 +1,7 @@
 namespace Dravonor.Teltetro.PrinterDriver.CustomAction
 {
-    using log4net;
     using Microsoft.Deployment.WindowsInstaller;
     using System;
-    using System.Management;
 
     /// <summary>
     /// Each entry point creates its own Installer, so no state carries over from one action to the
@@ -106,17 +104,17 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
                 // The returned array must hold at least ten entries, because indexes 0 through 9
                 // are read in a fixed order. A shorter array throws, and the action then fails
                 // with no language property set past the last index that existed.
-                string[] strArray = installer.AddLanguageToComboBox();
-                session["LANGUAGEJP"] = strArray[0];
-                session["LANGUAGEEN"] = strArray[1];
-                session["LANGUAGEDE"] = strArray[2];
-                session["LANGUAGEFR"] = strArray[3];
-                session["LANGUAGEESP"] = strArray[4];
-                session["LANGUAGECNT"] = strArray[5];
-                session["LANGUAGEKO"] = strArray[6];
-                session["LANGUAGEENCN"] = strArray[7];
-                session["LANGUAGEPT"] = strArray[8];
-                session["LANGUAGEITA"] = strArray[9];
+                string[] languageNames = installer.AddLanguageToComboBox();
+                session["LANGUAGEJP"] = languageNames[0];
+                session["LANGUAGEEN"] = languageNames[1];
+                session["LANGUAGEDE"] = languageNames[2];
+                session["LANGUAGEFR"] = languageNames[3];
+                session["LANGUAGEESP"] = languageNames[4];
+                session["LANGUAGECNT"] = languageNames[5];
+                session["LANGUAGEKO"] = languageNames[6];
+                session["LANGUAGEENCN"] = languageNames[7];
+                session["LANGUAGEPT"] = languageNames[8];
+                session["LANGUAGEITA"] = languageNames[9];
                 session.Log("CustomAction AddLanguage Success: ");
                 return ActionResult.Success;
             }
@@ -157,29 +155,29 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
                 // CustomActionData is only filled for deferred custom actions; in an immediate one
                 // these keys are missing and every value keeps its default.
                 CustomActionData customActionData = session.CustomActionData;
-                string str = "0";
-                string str2 = "0";
-                string str3 = "";
+                string logCollection = "0";
+                string region = "0";
+                string installMode = "";
                 // Region and InstallMode are read only when LogCollection is present in the
                 // deferred data; without it, Region stays "0" and InstallMode stays empty even if
                 // they were passed.
-                if ((customActionData != null) && (customActionData.ContainsKey("LogCollection")))
+                if (customActionData != null && customActionData.ContainsKey("LogCollection"))
                 {
-                    str = customActionData["LogCollection"];
+                    logCollection = customActionData["LogCollection"];
                     if (customActionData.ContainsKey("Region"))
                     {
-                        str2 = customActionData["Region"];
+                        region = customActionData["Region"];
                     }
                     if (customActionData.ContainsKey("InstallMode"))
                     {
-                        str3 = customActionData["InstallMode"];
+                        installMode = customActionData["InstallMode"];
                     }
                 }
                 // "1" is the only value that turns log collection on; any other string, including
                 // an empty one, leaves it off.
-                bool flag = (str == "1") ? true : false;
-                session.Log("Region:" + str2);
-                if (new Installer().AddAllConfig(str2, flag, str3))
+                bool isLogCollection = logCollection == "1";
+                session.Log("Region:" + region);
+                if (new Installer().AddAllConfig(region, isLogCollection, installMode))
                 {
                     session.Log("CustomAction AddConfigValues Success: ");
                     return ActionResult.Success;
@@ -201,19 +199,19 @@ namespace Dravonor.Teltetro.PrinterDriver.CustomAction
             {
                 Installer installer = new Installer();
                 CustomActionData customActionData = session.CustomActionData;
-                string str = "0";
-                string str2 = "0";
+                string logCollection = "0";
+                string region = "0";
                 // As in AddConfigValues, Region is taken only when LogCollection is present, so
                 // both values fall back to "0" together when it is absent.
-                if ((customActionData != null) && (customActionData.ContainsKey("LogCollection")))
+                if (customActionData != null && customActionData.ContainsKey("LogCollection"))
                 {
-                    str = customActionData["LogCollection"];
+                    logCollection = customActionData["LogCollection"];
                     if (customActionData.ContainsKey("Region"))
                     {
-                        str2 = customActionData["Region"];
+                        region = customActionData["Region"];
                     }
                 }
-                installer.PerformRollbackActionItem(str, str2);
+                installer.PerformRollbackActionItem(logCollection, region);
                 session.Log("CustomAction RollBackPrinter Success: ");
             }
             catch (Exception exception)
