@@ -308,7 +308,7 @@ namespace TelneVik.Manager
 
         public async Task<(bool Success, PrintResult? PrintResult)> PrintImageAsync(PrintRequest request, int timeoutMs = 360_000)
         {
-            var task = new PrintTask(request);
+            var task = new StartPrintTask(request);
             task.ProgressChanged += result => PrintProgressChanged?.Invoke(result);
             task.PrinterInfoWhilePrintInProgress += info => PrinterInfoWhilePrintInProgress?.Invoke(info);
 

@@ -12,7 +12,7 @@ using Utils;
 
 namespace TelneVik.Tasks
 {
-    public class PrintTask : BaseTask
+    public class StartPrintTask : BaseTask
     {
         public override TaskType Type => TaskType.StartPrint;
 
@@ -36,7 +36,7 @@ namespace TelneVik.Tasks
         const int PrintStatusPollDelayMs = 800;
         const int MinBatteryLevelForPrint = 1;
 
-        public PrintTask(PrintRequest printRequest)
+        public StartPrintTask(PrintRequest printRequest)
         {
             _printRequest = printRequest ?? throw new ArgumentNullException(nameof(printRequest));
             PrintResult = new PrintResult();
@@ -190,8 +190,8 @@ namespace TelneVik.Tasks
             // Keeps the post-download state so its response reaches HandlePostDownloadEndCheck. A
             // call from the print-command or polling states moves to WaitForPrintCompletion.
             _currentState = _currentState == PrintState.SendPostDownloadEndCheck ? PrintState.SendPostDownloadEndCheck : PrintState.WaitForPrintCompletion;
-            var payload = new byte[] { 0x02 };
-            var request = new BleRequest(new BleServiceIdentifier(0, 2), payload);
+            var payload = new byte[] { BleConstants.PARAM_SUPPORTFUNCTIONINFOPAYLOAD };
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_INFORMATION, BleConstants.TYPE_SUPPORTFUNCTIONINFO), payload);
             Logger.RalvaVo.Debug("StartPrintTask: Sending printer info request for print status", "SendPrinterInfoRequest");
             SendRequest(request);
         }
@@ -207,8 +207,8 @@ namespace TelneVik.Tasks
                 return false;
             }
 
-            byte twoByte = payload[2];
-            printerOperationFlag = (twoByte & 0x02) != 0;
+            byte statusFlags = payload[2];
+            printerOperationFlag = (statusFlags & 0x02) != 0;
             // Big-endian 32-bit error kind. For example, bytes 00 00 01 02 give 258.
             printerErrorKind = (payload[5] << 24) | (payload[6] << 16) | (payload[7] << 8) | payload[8];
             return true;
@@ -216,8 +216,8 @@ namespace TelneVik.Tasks
 
         private bool HandlePrinterInfoResponse(BleResponse response)
         {
-            if (response.ServiceId == null || response.ServiceId.ModeCode != 0 ||
-                response.ServiceId.TypeCode != 2)
+            if (response.ServiceId == null || response.ServiceId.ModeCode != BleConstants.MODE_INFORMATION ||
+                response.ServiceId.TypeCode != BleConstants.TYPE_SUPPORTFUNCTIONINFO)
             {
                 Logger.RalvaVo.Error("StartPrintTask: Unexpected response while waiting for print completion", "HandlePrinterInfoResponse");
                 return true;
@@ -272,7 +272,7 @@ namespace TelneVik.Tasks
             Array.Copy(BleConstants.PARAM_SLAVELATENCY, 0, payload, 4, 2);
             Array.Copy(BleConstants.PARAM_CONNECTIONSUPERVISIONTIMEOUT, 0, payload, 6, 2);
 
-            var request = new BleRequest(new BleServiceIdentifier(1, 3), payload);
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_COMMON, BleConstants.TYPE_BLECONNECT), payload);
             Logger.RalvaVo.Debug("StartPrintTask: Sending BLE connection settings command", "SendBleConnectionSettingsCommand");
             SendRequest(request);
         }
@@ -289,16 +289,16 @@ namespace TelneVik.Tasks
         private void SendPrePrintCheckRequest()
         {
             _currentState = PrintState.PrePrintCheck;
-            var payload = new byte[] { 0x02 };
-            var request = new BleRequest(new BleServiceIdentifier(0, 2), payload);
+            var payload = new byte[] { BleConstants.PARAM_SUPPORTFUNCTIONINFOPAYLOAD };
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_INFORMATION, BleConstants.TYPE_SUPPORTFUNCTIONINFO), payload);
             Logger.RalvaVo.Debug("StartPrintTask: Sending pre-print printer info request", "SendPrePrintCheckRequest");
             SendRequest(request);
         }
 
         private bool HandlePrePrintCheckResponse(BleResponse response)
         {
-            if (response.ServiceId == null || response.ServiceId.ModeCode != 0 ||
-                response.ServiceId.TypeCode != 2)
+            if (response.ServiceId == null || response.ServiceId.ModeCode != BleConstants.MODE_INFORMATION ||
+                response.ServiceId.TypeCode != BleConstants.TYPE_SUPPORTFUNCTIONINFO)
             {
                 PrintResult.ErrorMessage = "Unexpected pre-print response";
                 return true;
@@ -327,11 +327,11 @@ namespace TelneVik.Tasks
 
             // Prepare download start payload (8 bytes)
             var payload = new byte[8];
-            payload[0] = 0x02; // Fixed value
-            // An ImageFilter of 0 sends 0x08 and any other value sends 0x00.
-            payload[1] = _printRequest.ImageFilter == 0 ? (byte)0x08 : (byte)0x00;
-            payload[2] = 0x00; // RFU
-            payload[3] = 0x00; // RFU
+            payload[0] = BleConstants.PARAM_PICTYPE;
+            // An ImageFilter of 0 (Rich) sends the rich option and any other value the natural one.
+            payload[1] = _printRequest.ImageFilter == 0 ? BleConstants.PICOPT_RICH : BleConstants.PICOPT_NATURAL;
+            payload[2] = _reservedByte; // RFU
+            payload[3] = _reservedByte; // RFU
 
             // Image size (4 bytes, big-endian)
             Array.Copy(BitConverter.GetBytes(_imageData.Length), 0, payload, 4, 4);
@@ -341,7 +341,7 @@ namespace TelneVik.Tasks
             }
 
             // Create request
-            var request = new BleRequest(new BleServiceIdentifier(0x10, 0x00), payload);
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_PRINTIMAGE, BleConstants.TYPE_PRINTIMAGEDATADOWNLOADSTART), payload);
             SendRequest(request);
         }
 
@@ -430,7 +430,7 @@ namespace TelneVik.Tasks
             Logger.RalvaVo.Debug($"StartPrintTask: Sending frame {_currentFrameIndex + 1}/{_totalFrames}, " +
                 $"payload: {payload.Length} bytes ({percent}%)", "SendNextImageFrame");
 
-            var request = new BleRequest(new BleServiceIdentifier(0x10, 0x01), payload);
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_PRINTIMAGE, BleConstants.TYPE_PRINTIMAGEDATADOWNLOAD), payload);
             SendRequest(request);
         }
 
@@ -467,7 +467,7 @@ namespace TelneVik.Tasks
             PrintResult.PrintState = _currentState;
             ProgressChanged?.Invoke(PrintResult);
 
-            var request = new BleRequest(new BleServiceIdentifier(0x10, 0x02), new byte[0]);
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_PRINTIMAGE, BleConstants.TYPE_PRINTIMAGEDATADOWNLOADEND), new byte[0]);
             Logger.RalvaVo.Debug("StartPrintTask: Sending download end request", "SendDownloadEndRequest");
             SendRequest(request);
         }
@@ -497,7 +497,7 @@ namespace TelneVik.Tasks
         {
             try
             {
-                if (response.ServiceId == null || response.ServiceId.ModeCode != 0 || response.ServiceId.TypeCode != 2)
+                if (response.ServiceId == null || response.ServiceId.ModeCode != BleConstants.MODE_INFORMATION || response.ServiceId.TypeCode != BleConstants.TYPE_SUPPORTFUNCTIONINFO)
                 {
                     PrintResult.ErrorMessage = "Unexpected pre-print response";
                     return true;
@@ -557,7 +557,7 @@ namespace TelneVik.Tasks
             ProgressChanged?.Invoke(PrintResult);
 
             // Create request
-            var request = new BleRequest(new BleServiceIdentifier(0x10, 0x80), new byte[0]);
+            var request = new BleRequest(new BleServiceIdentifier(BleConstants.MODE_PRINTIMAGE, BleConstants.TYPE_PRINTIMAGE), new byte[0]);
             Logger.RalvaVo.Debug("StartPrintTask: Sending print command", "SendPrintCommandRequest");
             SendRequest(request);
         }
@@ -582,30 +582,25 @@ namespace TelneVik.Tasks
                     throw new ArgumentException("Payload too short for printer info");
                 }
 
-                byte twoByte = payload[1];
-                byte threeByte = payload[2];
+                byte filmAndBattery = payload[1];
+                byte statusFlags = payload[2];
 
                 // Byte 1 packs film count in the low nibble, battery level in bits 4 to 6 and the
                 // charging flag in bit 7. For example, 0x35 gives 5 films and battery level 3.
-                info.FilmRemaining = twoByte & 0x0F;
-                info.BatteryRemaining = (twoByte >> 4) & 0x07;
-                info.ChargeFlag = (twoByte & 0x80) != 0;
-                info.BackCoverOpen = (threeByte & 0x01) != 0;
-                info.PrinterOperationFlag = (threeByte & 0x02) != 0;
-                info.PrinterErrorFlag = (threeByte & 0x04) != 0;
-                info.PrinterOperationInfo = (threeByte >> 4) & 0x0F;
+                info.FilmRemaining = filmAndBattery & 0x0F;
+                info.BatteryRemaining = (filmAndBattery >> 4) & 0x07;
+                info.ChargeFlag = (filmAndBattery & 0x80) != 0;
+                info.BackCoverOpen = (statusFlags & 0x01) != 0;
+                info.PrinterOperationFlag = (statusFlags & 0x02) != 0;
+                info.PrinterErrorFlag = (statusFlags & 0x04) != 0;
+                info.PrinterOperationInfo = (statusFlags >> 4) & 0x0F;
                 info.PrinterExitResult = payload[3];
                 info.PrintTime = payload[4];
                 // With an 8-byte payload the error kind defaults to 0, which passes the error
-                // check in CheckPrinterCondition. The last assignment below is the one that takes
-                // effect.
+                // check in CheckPrinterCondition.
                 int printerErrorKindValue = payload.Length >= 9
                     ? (payload[5] << 24) | (payload[6] << 16) | (payload[7] << 8) | payload[8]
                     : 0;
-                if (payload.Length >= 9)
-                {
-                    info.PrinterErrorKind = (payload[5] << 24) | (payload[6] << 16) | (payload[7] << 8) | payload[8];
-                }
                 info.PrinterErrorKind = printerErrorKindValue;
                 info.PrinterErrorType = PrinterErrorTypeHelper.GetResultCodeFromErrorKind(printerErrorKindValue);
 
