@@ -49,9 +49,9 @@ namespace TelneVik.Core.Communication
                 ushort length = (ushort)((_buffer[2] << 8) | _buffer[3]);
                 // A length below 5 cannot hold a valid packet. Dropping one byte makes the scan
                 // look for the next signature instead of discarding the rest of the buffer.
-                if (length < 5)
+                if (length < BleConstants.MIN_RESPONSE_LENGTH)
                 {
-                    RalvaVo.Warn($"[DataHandler] Invalid length: {length}, minimum is {5}", nameof(ProcessReceivedData));
+                    RalvaVo.Warn($"[DataHandler] Invalid length: {length}, minimum is {BleConstants.MIN_RESPONSE_LENGTH}", nameof(ProcessReceivedData));
                     _buffer.RemoveAt(0);
                     continue;
                 }
@@ -73,7 +73,7 @@ namespace TelneVik.Core.Communication
         /// <summary>
         /// Fragmentuje data do chunků podle MTU.
         /// </summary>
-        public static List<byte[]> FragmentForMtu(byte[] data, int mtuSize = 512)
+        public static List<byte[]> FragmentForMtu(byte[] data, int mtuSize = BleConstants.DEFAULT_MTU_SIZE)
         {
             List<byte[]> fragments = new List<byte[]>();
             if (data == null || data.Length == 0)

@@ -91,7 +91,7 @@ namespace TelneVik.Core.Communication
 
         public static async Task<BluetoothLEDevice> CreateConnectedDeviceAsync(DeviceInformation deviceInfo)
         {
-            for (int i = 0; i < PAIR_RETRY_COUNT; i++)
+            for (int i = 0; i < CONNECT_RETRY_COUNT; i++)
             {
                 BluetoothLEDevice bluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(deviceInfo.Id);
                 // The connection status is checked only after this fixed wait, so each attempt
@@ -105,7 +105,6 @@ namespace TelneVik.Core.Communication
 
                 await Task.Delay(PAIR_RETRY_DELAY_MS);
                 bluetoothLeDevice?.Dispose();
-                bluetoothLeDevice = null;
             }
 
             return null;

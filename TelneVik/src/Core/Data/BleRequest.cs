@@ -38,7 +38,7 @@ namespace TelneVik.Core.Data
                     bw.Write(BleConstants.REQUEST_SIGNATURE);
 
                     // 2. Calculate total length
-                    ushort totalLength = (ushort)(7 + (Payload != null ? Payload.Length : 0));
+                    ushort totalLength = (ushort)(BleConstants.REQUEST_HEADER_LENGTH + (Payload != null ? Payload.Length : 0));
                     // Big-endian order. BinaryWriter.Write(ushort) would write little-endian, so
                     // the two bytes are written by hand.
                     byte[] lengthBytes = new byte[] { (byte)(totalLength >> 8), (byte)(totalLength & 0xFF) };

@@ -44,12 +44,12 @@ namespace TelneVik.Core.Data
         private void ParseResponse(byte[] data)
         {
             // Minimum packet size check (7 bytes minimum)
-            if (data == null || data.Length < 7)
+            if (data == null || data.Length < BleConstants.HEADER_LENGTH)
             {
                 // ServiceId and Payload stay null on this early return and on the other failure
                 // returns, so check Status first.
                 Status = BleResponseStatus.INVALID_LENGTH;
-                ErrorMessage = $"Response length {data?.Length ?? 0} is less than minimum {7}";
+                ErrorMessage = $"Response length {data?.Length ?? 0} is less than minimum {BleConstants.HEADER_LENGTH}";
                 return;
             }
 
@@ -72,10 +72,10 @@ namespace TelneVik.Core.Data
                 // The length field is big-endian, matching the request format.
                 ushort packetLength = (ushort)((lengthBytes[0] << 8) | lengthBytes[1]);
 
-                if (packetLength < 5)
+                if (packetLength < BleConstants.MIN_RESPONSE_LENGTH)
                 {
                     Status = BleResponseStatus.INVALID_LENGTH;
-                    ErrorMessage = $"Response length {packetLength} is less than minimum {5}";
+                    ErrorMessage = $"Response length {packetLength} is less than minimum {BleConstants.MIN_RESPONSE_LENGTH}";
                     return;
                 }
 
