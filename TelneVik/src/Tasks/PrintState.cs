@@ -1,7 +1,3 @@
-using TelneVik.Core.Connection;
-using TelneVik.Core.Data;
-using TelneVik.Interfaces;
-
 namespace TelneVik.Tasks;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
-using TelneVik.Core.Connection;
 using TelneVik.Utils;
 
 namespace TelneVik.Core.Connection

@@ -1,6 +1,3 @@
-using TelneVik.Core.Data;
-using TelneVik.Interfaces;
-
 namespace TelneVik.Tasks;
 
 /// <summary>
