@@ -91,7 +91,7 @@ namespace TelneVik.Interfaces
         /// <returns>
         /// A DeviceInfo object containing device metadata.
         /// </returns>
-        Task<(bool Success, DeviceInfo? deviceInfo)> GetDeviceInfoAsync(int timeoutMs = 10000);
+        Task<(bool Success, DeviceInfo? DeviceInfo)> GetDeviceInfoAsync(int timeoutMs = 10000);
 
         /// <summary>
         /// Retrieves printer-specific information such as film count, battery level, device state, error state, and printing option flags.

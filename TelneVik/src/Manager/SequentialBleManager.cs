@@ -29,7 +29,7 @@ namespace TelneVik.Manager
         /// Set when a task starts and cleared only in OnTaskFinished; a task that never reports
         /// finishing keeps the manager busy.
         /// </summary>
-        private bool _isLoading;
+        private bool _isBusy;
         /// <summary>
         /// One permit, so at most one SendRequestAsync is in flight at a time. Other requests wait
         /// in HandleRequestAsync rather than being rejected.
@@ -48,7 +48,7 @@ namespace TelneVik.Manager
         /// <summary>
         /// Check if manager is currently processing a task
         /// </summary>
-        public bool IsBusy => _isLoading;
+        public bool IsBusy => _isBusy;
 
         /// <summary>
         /// Execute a task asynchronously. Only one task can run at a time.
@@ -59,7 +59,7 @@ namespace TelneVik.Manager
             
             // A second task is refused rather than queued; the caller gets false and must retry
             // later.
-            if (_isLoading)
+            if (_isBusy)
             {
                 RalvaVo.Warn($"[Manager] Cannot execute {task.Type} - already busy", nameof(ExecuteTask));
                 return false;
@@ -75,7 +75,7 @@ namespace TelneVik.Manager
 
             // Busy state and the current task are set before Start, because Start may call
             // OnTaskRequestSend straight away, and that request is checked against _currentTask.
-            _isLoading = true;
+            _isBusy = true;
             _currentTask = task;
             task.SetListener(this);
 
@@ -105,7 +105,7 @@ namespace TelneVik.Manager
             // they cannot interleave with the active task.
             if (task != _currentTask)
             {
-                RalvaVo.Error($"[Manager] Request from non-current task", nameof(OnTaskRequestSend));
+                RalvaVo.Error("[Manager] Request from non-current task", nameof(OnTaskRequestSend));
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace TelneVik.Manager
             RalvaVo.Debug($"[Manager] Task finished: {task.Type}, Success: {success}", 
                 nameof(OnTaskFinished));
 
-            _isLoading = false;
+            _isBusy = false;
             _currentTask = null;
 
             // Raised after the state is cleared, so a handler can start the next task at once.
@@ -148,7 +148,7 @@ namespace TelneVik.Manager
         {
             RalvaVo.Error($"[Manager] Connection lost during task: {task.Type}", nameof(OnConnectionLost));
             // Only raises TaskError; busy state and the current task stay unchanged.
-            TaskError?.Invoke($"Connection lost");
+            TaskError?.Invoke("Connection lost");
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace TelneVik.Manager
                 // Verify task still active
                 if (_currentTask != task)
                 {
-                    RalvaVo.Warn($"[Manager] Task changed during request", nameof(HandleRequestAsync));
+                    RalvaVo.Warn("[Manager] Task changed during request", nameof(HandleRequestAsync));
                     return;
                 }
 

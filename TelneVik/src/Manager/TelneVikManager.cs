@@ -279,7 +279,7 @@ namespace TelneVik.Manager
             TaskCompleted?.Invoke(task.Type, success, response);
         }
 
-        public async Task<(bool Success, DeviceInfo? deviceInfo)> GetDeviceInfoAsync(int timeoutMs = 10000)
+        public async Task<(bool Success, DeviceInfo? DeviceInfo)> GetDeviceInfoAsync(int timeoutMs = 10000)
         {
             var task = new GetDeviceInfoTask();
             var (success, _) = await ExecuteTaskAsync(task, timeoutMs);

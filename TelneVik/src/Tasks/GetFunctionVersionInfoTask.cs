@@ -37,7 +37,7 @@ namespace TelneVik.Tasks
 
                 // Only bit 0 of byte 0 is used as the print-available flag; the other bits are
                 // ignored.
-                var infoVer = new FunctionVersionInfo
+                return new FunctionVersionInfo
                 {
                     IsPrintFunctionAvailable = (payload[0] & 1) == 1,
                     DeviceInfoVersion = payload[1],
@@ -45,7 +45,6 @@ namespace TelneVik.Tasks
                     BatteryInfoVersion = payload[3],
                     PrinterFunctionInfoVersion = payload[4],
                 };
-                return infoVer;
             }
             catch (Exception e)
             {

@@ -151,9 +151,9 @@ namespace TelneVik.Tasks
             FetchedInfo.PrintTime = payload[4];
             // Big-endian error word. For example, bytes 00 00 00 41 give 0x41, which maps to
             // InsufficientBattery because bit 0 takes precedence over bit 6.
-            var pek0 = ((int)payload[5] << 24) | ((int)payload[6] << 16) | ((int)payload[7] << 8) | (int)payload[8];
-            FetchedInfo.PrinterErrorKind = pek0;
-            FetchedInfo.PrinterErrorType = PrinterErrorTypeHelper.GetResultCodeFromErrorKind(pek0);
+            var errorKind = (payload[5] << 24) | (payload[6] << 16) | (payload[7] << 8) | payload[8];
+            FetchedInfo.PrinterErrorKind = errorKind;
+            FetchedInfo.PrinterErrorType = PrinterErrorTypeHelper.GetResultCodeFromErrorKind(errorKind);
             // Levels with no matching enum value become Empty.
             FetchedInfo.BatteryRemainingAmountType = GetBatteryRemainingAmountType(FetchedInfo.BatteryRemaining);
         }
@@ -179,17 +179,16 @@ namespace TelneVik.Tasks
         private void GetNumberOfSuccessfulPrints(byte[] payload)
         {
             // The count is the 4 bytes after the leading parameter byte.
-            byte[] bArr = new byte[4];
-            int i = 0;
+            byte[] countBytes = new byte[4];
             using (var memoryStream = new MemoryStream(payload))
             {
                 memoryStream.Position = 1; // Skip first byte
-                // A short payload leaves the unread bytes of bArr as zero, with no exception. For
-                // example, a 3-byte payload fills only 2 bytes.
-                memoryStream.Read(bArr, 0, bArr.Length); // Read 4 bytes
+                // A short payload leaves the unread bytes of countBytes as zero, with no
+                // exception. For example, a 3-byte payload fills only 2 bytes.
+                memoryStream.Read(countBytes, 0, countBytes.Length); // Read 4 bytes
             }
             FetchedInfo.TotalNumberOfSuccessfulPrint =
-                GetInt(bArr, i); 
+                GetInt(countBytes, 0); 
         }
 
         /// <summary>
@@ -216,16 +215,15 @@ namespace TelneVik.Tasks
             if (payload == null || payload.Length < 8)
                 throw new ArgumentException("Payload too short for printer info.");
 
-            byte[] bArr = new byte[4];
-            int i = 0;
+            byte[] countBytes = new byte[4];
             using (var memoryStream = new MemoryStream(payload))
             {
                 memoryStream.Position = 1; // Skip first byte
-                memoryStream.Read(bArr, 0, bArr.Length); // Read 4 bytes
+                memoryStream.Read(countBytes, 0, countBytes.Length); // Read 4 bytes
             }
             // Big-endian count. For example, 00 00 01 2C gives 300.
             FetchedInfo.TotalNumberOfPrintAttempts =
-                GetInt(bArr, i); 
+                GetInt(countBytes, 0); 
         }
 
         /// <summary>

@@ -50,40 +50,39 @@ namespace TelneVik.Utils
         /// </summary>
         public static ResultCode GetResultCodeFromErrorKind(int errorKind)
         {
-            var e = errorKind;
-            var o = ResultCode.Unknown;
+            var resultCode = ResultCode.Unknown;
 
             // Bits are scanned from high to low, so the lowest set bit takes precedence
-            for (int b = 31; b >= 0; b--)
+            for (int bit = 31; bit >= 0; bit--)
             {
-                // The mask keeps only bit b, so the sign bit at 31 tests the same as any other
+                // The mask keeps only this bit, so the sign bit at 31 tests the same as any other
                 // bit.
-                if (((e >> b) & 0x1) != 1)
+                if (((errorKind >> bit) & 0x1) != 1)
                 {
                     continue;
                 }
 
-                // Each set bit overwrites o, so the last one written (the lowest set bit) is the
-                // result. For example, 0x80000011 gives InsufficientBattery.
-                switch (b)
+                // Each set bit overwrites resultCode, so the last one written (the lowest set bit)
+                // is the result. For example, 0x80000011 gives InsufficientBattery.
+                switch (bit)
                 {
-                    case 0: o = ResultCode.InsufficientBattery; break;
-                    case 1: o = ResultCode.NoBattery; break;
-                    case 2: o = ResultCode.Overheat; break;
-                    case 3: o = ResultCode.BatteryChargeFault; break;
-                    case 4: o = ResultCode.FilmOrCoverJammed; break;
-                    case 5: o = ResultCode.OtherPrintError; break;
-                    case 6: o = ResultCode.DoorOpen; break;
-                    case 29: o = ResultCode.SoftwareAbnormality; break;
-                    case 30: o = ResultCode.HardwareAbnormality; break;
-                    case 31: o = ResultCode.MechanicalAbnormality; break;
+                    case 0: resultCode = ResultCode.InsufficientBattery; break;
+                    case 1: resultCode = ResultCode.NoBattery; break;
+                    case 2: resultCode = ResultCode.Overheat; break;
+                    case 3: resultCode = ResultCode.BatteryChargeFault; break;
+                    case 4: resultCode = ResultCode.FilmOrCoverJammed; break;
+                    case 5: resultCode = ResultCode.OtherPrintError; break;
+                    case 6: resultCode = ResultCode.DoorOpen; break;
+                    case 29: resultCode = ResultCode.SoftwareAbnormality; break;
+                    case 30: resultCode = ResultCode.HardwareAbnormality; break;
+                    case 31: resultCode = ResultCode.MechanicalAbnormality; break;
                     // A reserved bit still overwrites any higher bit seen earlier, so 0x00000180
                     // yields Unknown rather than DoorOpen.
-                    default: o = ResultCode.Unknown; break; // reserved
+                    default: resultCode = ResultCode.Unknown; break; // reserved
                 }
             }
 
-            return o;
+            return resultCode;
         }
 
 

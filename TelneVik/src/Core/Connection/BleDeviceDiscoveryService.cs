@@ -603,15 +603,13 @@ namespace TelneVik.Core.Connection
 
             // Only boxed bools are applied; a missing or non-bool value leaves the previous flag
             // unchanged.
-            if (properties.TryGetValue("System.Devices.Aep.IsConnected", out object? connectedObj) && connectedObj is bool)
+            if (properties.TryGetValue("System.Devices.Aep.IsConnected", out object? connectedObj) && connectedObj is bool isConnected)
             {
-                bool isConnected = (bool)connectedObj;
                 device.IsConnected = isConnected;
             }
 
-            if (properties.TryGetValue("System.Devices.Aep.Bluetooth.Le.IsConnectable", out object? connectableObj) && connectableObj is bool)
+            if (properties.TryGetValue("System.Devices.Aep.Bluetooth.Le.IsConnectable", out object? connectableObj) && connectableObj is bool isConnectable)
             {
-                bool isConnectable = (bool)connectableObj;
                 device.IsConnectable = isConnectable;
             }
         }
