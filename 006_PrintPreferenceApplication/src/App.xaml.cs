@@ -56,7 +56,7 @@ namespace PrintPreferenceApplication
             // failure is logged, shown and shuts the application down.
             if (!File.Exists(_appConfigPath))
             {
-                if (!_insatxConfig.WriteDefaultAppConfig())
+                if (!_teltetroConfig.WriteDefaultAppConfig())
                 {
                     Logger.RalvaVo.Error(_configurationFileWriteError, "OnStartup");
                     MessageBox.Show(_configurationFileWriteError);
@@ -66,7 +66,7 @@ namespace PrintPreferenceApplication
             }
             else
             {
-                if (!_insatxConfig.GetConfiguration())
+                if (!_teltetroConfig.GetConfiguration())
                 {
                     Logger.RalvaVo.Error(_configurationFileReadError, "OnStartup");
                     MessageBox.Show(_configurationFileReadError);
@@ -78,7 +78,7 @@ namespace PrintPreferenceApplication
             // Region settings follow the same create-or-load rule as the application settings.
             if (!File.Exists(_regionConfigPath))
             {
-                if (!_insatxConfig.WriteDefaultRegionConfig())
+                if (!_teltetroConfig.WriteDefaultRegionConfig())
                 {
                     Logger.RalvaVo.Error(_configurationFileWriteError, "OnStartup");
                     MessageBox.Show(_configurationFileWriteError);
@@ -88,7 +88,7 @@ namespace PrintPreferenceApplication
             }
             else
             {
-                if (!_insatxConfig.GetRegionConfiguration())
+                if (!_teltetroConfig.GetRegionConfiguration())
                 {
                     Logger.RalvaVo.Error(_configurationFileReadError, "OnStartup");
                     MessageBox.Show(_configurationFileReadError);
@@ -104,13 +104,12 @@ namespace PrintPreferenceApplication
         {
             try
             {
-                Interfaces.IBLECommunicationService iBLECommunicationService;
-                iBLECommunicationService = _unityContainer.Resolve<Interfaces.IBLECommunicationService>();
-                iBLECommunicationService.SetApplicationBleState(global::Utils.ApplicationState.ShutdownRequested);
+                var bleCommunicationService = _unityContainer.Resolve<Interfaces.IBLECommunicationService>();
+                bleCommunicationService.SetApplicationBleState(global::Utils.ApplicationState.ShutdownRequested);
 
-                var bluetoothConnectionService = _unityContainer.Resolve<Interfaces.ITelneVikService>();
+                var telneVikService = _unityContainer.Resolve<Interfaces.ITelneVikService>();
                 // The disconnect is not awaited, so exit carries on while it runs.
-                bluetoothConnectionService.DisconnectAsync();
+                telneVikService.DisconnectAsync();
                 Services.StateManagingService.currentState = global::Utils.ProcessState.BleDisconneted;
             }
             finally
@@ -132,7 +131,7 @@ namespace PrintPreferenceApplication
         /// </summary>
         readonly string _appConfigPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\TeltetroAppConfig.xml";
         readonly string _regionConfigPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\TeltetroRegionConfig.xml";
-        global::Utils.ConfigManager _insatxConfig = new global::Utils.ConfigManager();
+        global::Utils.ConfigManager _teltetroConfig = new global::Utils.ConfigManager();
 
         static string _configurationFileReadError = "Error occurred while reading the configuration file";
         static string _configurationFileWriteError = "Error occurred while writing the configuration file";

@@ -81,7 +81,7 @@ namespace PrintPreferenceApplication
 				.DisposeWith(disposableRegistration);
 
 			// Driver Version text display
-			this.WhenAnyValue(driverVersion => driverVersion.ViewModel.DriverVersion)
+			this.WhenAnyValue(view => view.ViewModel.DriverVersion)
 				.Subscribe(text => DriverVersion.Text = text)
 				.DisposeWith(disposableRegistration);
 
@@ -93,7 +93,7 @@ namespace PrintPreferenceApplication
 				.DisposeWith(disposableRegistration);
 
 			// Printer status text display
-			this.WhenAnyValue(vm => vm.ViewModel.PrinterStatus)
+			this.WhenAnyValue(view => view.ViewModel.PrinterStatus)
 				.ObserveOn(RxApp.MainThreadScheduler)
 				.Subscribe(status => PrinterStatusDisplay.Content = status)
 				.DisposeWith(disposableRegistration);

@@ -190,8 +190,7 @@ namespace PrintPreferenceApplication.Services
 
         public async Task<(bool Success, PrintResult Result)> PrintAsync(PrintRequest request)
         {
-            var (success, result) = await _manager.PrintImageAsync(request);
-            return (success, result);
+            return await _manager.PrintImageAsync(request);
         }
 
         /// <summary>

@@ -61,12 +61,8 @@ namespace PrintPreferenceApplication.View
                 {
                     // The label is chosen only from isSearching. The bound PrinterSearch value is
                     // ignored.
-                    searchLabelBinding.Disposable = this.OneWayBind(ViewModel, vm => vm.PrinterSearch, view => view.PrinterSearchButton.Content, ExecutionStatus =>
-                    {
-                        var content = isSearching ? ResourceLoader.GetStringResource("PrinterStopSearch") : ResourceLoader.GetStringResource("PrinterSearch");
-                        ExecutionStatus = content;
-                        return content;
-                    });
+                    searchLabelBinding.Disposable = this.OneWayBind(ViewModel, vm => vm.PrinterSearch, view => view.PrinterSearchButton.Content, _ =>
+                        isSearching ? ResourceLoader.GetStringResource("PrinterStopSearch") : ResourceLoader.GetStringResource("PrinterSearch"));
 
                     // The button is wider while searching and returns to the XAML default of 80
                     // when idle.

@@ -171,7 +171,7 @@ namespace PrintPreferenceApplication.View
                         // Validation runs before the Return check. Moving focus to the next box
                         // then fires LostFocus on this box, which runs ValidateColorInputs.
                         if(x.Key != Key.Return) return;
-                        GreenTextBox.Focus();
+                        MagentaTextBox.Focus();
                     })
                     .DisposeWith(disposableRegistration);
 
@@ -179,45 +179,43 @@ namespace PrintPreferenceApplication.View
                     .Subscribe(x => ValidateColorInputs(CyanTextBox, CyanSlider))
                     .DisposeWith(disposableRegistration);
 
-                GreenTextBox.Events().KeyUp
+                MagentaTextBox.Events().KeyUp
                     .Subscribe(x =>
                     {
-                        // GreenTextBox is the box paired with MagentaSlider.
-                        ColorInputValidate(GreenTextBox, MagentaSlider);
+                        ColorInputValidate(MagentaTextBox, MagentaSlider);
                         if(x.Key != Key.Return) return;
-                        BlueTextBox.Focus();
+                        YellowTextBox.Focus();
                     })
                     .DisposeWith(disposableRegistration);
 
-                GreenTextBox.Events().LostFocus
-                    .Subscribe(x => ValidateColorInputs(GreenTextBox, MagentaSlider))
+                MagentaTextBox.Events().LostFocus
+                    .Subscribe(x => ValidateColorInputs(MagentaTextBox, MagentaSlider))
                     .DisposeWith(disposableRegistration);
 
-                BlueTextBox.Events().KeyUp
+                YellowTextBox.Events().KeyUp
                     .Subscribe(x =>
                     {
-                        // BlueTextBox is the box paired with YellowSlider.
-                        ColorInputValidate(BlueTextBox, YellowSlider);
+                        ColorInputValidate(YellowTextBox, YellowSlider);
                         if(x.Key != Key.Return) return;
-                        BrightnessTexBox.Focus();
+                        BrightnessTextBox.Focus();
                     })
                     .DisposeWith(disposableRegistration);
 
-                BlueTextBox.Events().LostFocus
-                    .Subscribe(x => ValidateColorInputs(BlueTextBox, YellowSlider))
+                YellowTextBox.Events().LostFocus
+                    .Subscribe(x => ValidateColorInputs(YellowTextBox, YellowSlider))
                     .DisposeWith(disposableRegistration);
 
-                BrightnessTexBox.Events().KeyUp
+                BrightnessTextBox.Events().KeyUp
                     .Subscribe(x =>
                     {
-                        ColorInputValidate(BrightnessTexBox, BrightnessSlider);
+                        ColorInputValidate(BrightnessTextBox, BrightnessSlider);
                         if(x.Key != Key.Return) return;
                         ContrastTextBox.Focus();
                     })
                     .DisposeWith(disposableRegistration);
 
-                BrightnessTexBox.Events().LostFocus
-                    .Subscribe(x => ValidateColorInputs(BrightnessTexBox, BrightnessSlider))
+                BrightnessTextBox.Events().LostFocus
+                    .Subscribe(x => ValidateColorInputs(BrightnessTextBox, BrightnessSlider))
                     .DisposeWith(disposableRegistration);
 
                 ContrastTextBox.Events().KeyUp

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using PrintPreferenceApplication.Interfaces;
 using PrintPreferenceApplication.Resources;
 using PrintPreferenceApplication.Utils;
@@ -7,18 +6,10 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.IO.Compression;
 using System.Reactive;
-using System.Reactive.Concurrency;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Size = System.Drawing.Size;
 using Utils;
-using Image = System.Drawing.Image;
-using Clipboard = System.Windows.Clipboard;
 using Unity;
 
 namespace PrintPreferenceApplication.ViewModel
@@ -153,7 +144,7 @@ namespace PrintPreferenceApplication.ViewModel
         /// </summary>
         public void SetPreviewImage(BitmapImage imagePreview)
         {
-            if(IsSpinnerVisible == true)
+            if (IsSpinnerVisible)
             {
                 IsSpinnerVisible = false;
             }

@@ -49,7 +49,7 @@ namespace PrintPreferenceApplication.ViewModel
         /// </summary>
         public void DisplayOssInformation()
         {
-            Window OssInformationWindow = new Window
+            Window ossInformationWindow = new Window
             {
                 WindowStyle = WindowStyle.None,
                 Content = new OssInformation(),
@@ -63,9 +63,9 @@ namespace PrintPreferenceApplication.ViewModel
             };
             // The view is expected to set an OssInformationViewModel as its DataContext; otherwise
             // the event subscription below throws.
-            var viewModel = ((OssInformation)OssInformationWindow.Content).DataContext as OssInformationViewModel;
+            var viewModel = ((OssInformation)ossInformationWindow.Content).DataContext as OssInformationViewModel;
             viewModel.CloseRequested += CloseOssInformationWindow;
-            OssInformationWindow.ShowDialog();
+            ossInformationWindow.ShowDialog();
         }
 
         private void CloseOssInformationWindow(object sender, EventArgs eventArgs)
