@@ -29,7 +29,7 @@ namespace BluetoothLibrary
         public static Thread DeviceInformationReader;
         public static CartridgeReloadUpdate CartridgeReloadResponse;
 
-        private static BluetoothDeviceWatcherService bluetoothDeviceWatecherService = new BluetoothDeviceWatcherService();
+        private static BluetoothDeviceWatcherService bluetoothDeviceWatcherService = new BluetoothDeviceWatcherService();
         internal static BluetoothDeviceDto connectedDevice { get; set; }
         public static DeviceResponse DeviceStatusResponse { get; set; }
         public static AbnormalSystemErrorResponse AbnormalSystemResponse { get; set; }
@@ -41,7 +41,7 @@ namespace BluetoothLibrary
 
         public static PCBluetoothStatusUpdate PCBluetoothStatusResponse { get; set; }
 
-        public static void StartSearchBluetoothDevices(BluetoothSearchResponse bluetoothSearchResponce, string deviceFilterValue)
+        public static void StartSearchBluetoothDevices(BluetoothSearchResponse bluetoothSearchResponse, string deviceFilterValue)
         {
             // s_Radio is set by EnableNotificationForPCBluetoothStatus, so InitializeBLE must run
             // first; before that, s_Radio is null.
@@ -55,8 +55,8 @@ namespace BluetoothLibrary
                 return;
             }
             RalvaVo.Debug("Device searching started with filter value " + deviceFilterValue, "StartSearchBluetoothDevices");
-            bluetoothDeviceWatecherService.DeviceFilterValue = deviceFilterValue;
-            bluetoothDeviceWatecherService.StartSearchBluetoothDevices(bluetoothSearchResponce);
+            bluetoothDeviceWatcherService.DeviceFilterValue = deviceFilterValue;
+            bluetoothDeviceWatcherService.StartSearchBluetoothDevices(bluetoothSearchResponse);
         }
 
         public static void InitializeResponseDelegates(DeviceResponse deviceResponse, AbnormalSystemErrorResponse errorResponse, PCBluetoothStatusUpdate pCBluetoothStatusUpdate,CartridgeReloadUpdate cartridgeReloadResponse)
@@ -146,9 +146,7 @@ namespace BluetoothLibrary
                 // Must be set before EnableNotification, which reads connectedDevice.
                 connectedDevice = connectTask.Result;
 
-                bool isSubscribed = await EnableNotification();
-
-                return isSubscribed;
+                return await EnableNotification();
 
             }
             catch (Exception ex)
@@ -165,8 +163,8 @@ namespace BluetoothLibrary
             // printer information is in StateManager. Until then the calling thread blocks, for at
             // most s_ResponseTimeInterval; without an answer the printer is reported as silent.
             autoResetEvent = new AutoResetEvent(false);
-            Thread getBatteryStatus = new Thread(() => DataAccess.SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.ManufactureName));
-            getBatteryStatus.Start();
+            Thread deviceInformationRequest = new Thread(() => DataAccess.SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.ManufactureName));
+            deviceInformationRequest.Start();
             if (!autoResetEvent.WaitOne(CommonConstants.s_ResponseTimeInterval))
             {
                 RalvaVo.Error("Printer information was not received.", "GetPrinterInformation");
@@ -197,21 +195,20 @@ namespace BluetoothLibrary
             }
             // Not awaited, so true means the request was issued, not that removal has completed.
             DeviceAccess.DisconnectAndRemoveDeviceAsync(StateManager.bluetoothDeviceDto.DeviceInformation);
-            bool isDeviceDisconnected = true;
             RalvaVo.Debug("Device disconnected successfully.", "Disconnect");
-            return isDeviceDisconnected;
+            return true;
         }
 
         public static void StopDeviceWatcher()
         {
-            bluetoothDeviceWatecherService.StopDeviceWatcher();
+            bluetoothDeviceWatcherService.StopDeviceWatcher();
             RalvaVo.Debug("Device searching completed" , "StopDeviceWatcher");
         }
 
-        public static void PrintImage(PrintRequestDto printRequestDTO, PrintImageResponse printImageResponce)
+        public static void PrintImage(PrintRequestDto printRequestDTO, PrintImageResponse printImageResponse)
         {
             PrintService printManager = new PrintService();
-            printManager.PrintImage(printRequestDTO, printImageResponce);
+            printManager.PrintImage(printRequestDTO, printImageResponse);
         }
 
         public static VersionCheckResult CheckVersionInfo()

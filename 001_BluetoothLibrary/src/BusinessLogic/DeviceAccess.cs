@@ -17,20 +17,20 @@ namespace BluetoothLibrary.BusinessLogic
             try
             {
                 // first try to connect wrt deviceId.
-                BluetoothLEDevice BluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(StateManager.BluetoothDeviceId);
+                BluetoothLEDevice bluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(StateManager.BluetoothDeviceId);
                 // FromIdAsync yields null rather than throwing when the stored id no longer
                 // resolves, so null means the device is gone.
-                if (BluetoothLeDevice == null)
+                if (bluetoothLeDevice == null)
                 {
                     Logger.RalvaVo.Error("Invalid device id." +
                         "DeviceData returns Null From BLE", "ConnectPreviouslyConnectedDevice");
                     return null;
                 }
 
-                BluetoothDeviceDto GattDevicesServices = new BluetoothDeviceDto(BluetoothLeDevice.DeviceInformation);
+                BluetoothDeviceDto device = new BluetoothDeviceDto(bluetoothLeDevice.DeviceInformation);
 
                 //Connect with timeout
-                Task<BluetoothDeviceDto> connectTask = ConnectAsync(GattDevicesServices);
+                Task<BluetoothDeviceDto> connectTask = ConnectAsync(device);
                 // Whichever finishes first wins; on timeout connectTask keeps running unobserved
                 // and its result is dropped.
                 var completedTask = await Task.WhenAny(connectTask, Task.Delay(CommonConstants.s_ConnectionTimeout));
@@ -44,9 +44,7 @@ namespace BluetoothLibrary.BusinessLogic
                 }
 
                 // Result does not block here because connectTask is known to be completed.
-                BluetoothDeviceDto GattComponents = connectTask.Result;
-
-                return GattComponents;
+                return connectTask.Result;
 
             }
             catch (Exception ex)

@@ -7,12 +7,12 @@ namespace BluetoothLibrary.Service
         public short SlaveLatency { get; set; }
         public short ConnectionSupervisionTimeout { get; set; }
 
-        public BLEConnectionPayload(short intervalMin, short intervalMax, short slaveLatency, short connectioSupervisionTimeout)
+        public BLEConnectionPayload(short intervalMin, short intervalMax, short slaveLatency, short connectionSupervisionTimeout)
         {
             ConnectionIntervalMin = intervalMin;
             ConnectionIntervalMax = intervalMax;
             SlaveLatency = slaveLatency;
-            ConnectionSupervisionTimeout = connectioSupervisionTimeout;
+            ConnectionSupervisionTimeout = connectionSupervisionTimeout;
         }
 
         /// <summary>

@@ -151,9 +151,9 @@ namespace BluetoothLibrary.Service
 
                 bluetoothDisplay.Update(deviceInfoUpdate);
 
-                var bluetoothDisplay1 = FindBluetoothDeviceDisplay(deviceInfoUpdate.Id, activeDevices);
+                var activeDisplay = FindBluetoothDeviceDisplay(deviceInfoUpdate.Id, activeDevices);
 
-                if (bluetoothDisplay1 != null)
+                if (activeDisplay != null)
                 {
                     bluetoothDisplay.Update(deviceInfoUpdate);
                 }

@@ -40,28 +40,28 @@ namespace BluetoothLibrary.Service
             {
                 if (payLoad.Length > 8)
                 {
-                    var zero = payLoad[1];
-                    var one = payLoad[2];
-                    int filmRemainingCount = (zero & 0x0f);
+                    var filmAndBattery = payLoad[1];
+                    var statusFlags = payLoad[2];
+                    int filmRemainingCount = (filmAndBattery & 0x0f);
                     StateManager.bluetoothDeviceDto.PrinterInfo.FilmRemaining = filmRemainingCount;
 
                     //3 bit battery left          
-                    int batteryRemainingCount = ((zero & (7 << 4)) >> 4);
+                    int batteryRemainingCount = ((filmAndBattery & (7 << 4)) >> 4);
                     StateManager.bluetoothDeviceDto.PrinterInfo.BatteryRemaining = batteryRemainingCount;
 
                     //IsCharging
-                    bool isCharging = IsnKthBitSet(zero, 7);
+                    bool isCharging = IsBitSet(filmAndBattery, 7);
                     StateManager.bluetoothDeviceDto.PrinterInfo.ChargeFlg = isCharging;
 
                     // BackCover State
-                    bool backCoverState = IsnKthBitSet(one, 0);
+                    bool backCoverState = IsBitSet(statusFlags, 0);
                     StateManager.bluetoothDeviceDto.PrinterInfo.BackCoverState = backCoverState;
 
                     //Printer Operation Info
-                    bool printerOperationFlg = IsnKthBitSet(one, 1);
+                    bool printerOperationFlg = IsBitSet(statusFlags, 1);
                     StateManager.bluetoothDeviceDto.PrinterInfo.PrinterOperationFlg = printerOperationFlg;
 
-                    int printerOperationInfo = (one & (15 << 4)) >> 4;
+                    int printerOperationInfo = (statusFlags & (15 << 4)) >> 4;
                     StateManager.bluetoothDeviceDto.PrinterInfo.PrinterOperationInfo = printerOperationInfo;
 
                     //Printer Exit Result
@@ -69,13 +69,12 @@ namespace BluetoothLibrary.Service
                     StateManager.bluetoothDeviceDto.PrinterInfo.PrinterExitResult = printerExitResult;
 
                     // printer Error Kind
-                    byte[] byt_PrinterErrValue = new byte[4];
-                    MemoryStream stream_PrintRes = new MemoryStream(payLoad.ToArray());
-                    int bytePos = 5;
-                    stream_PrintRes.Position = bytePos;
-                    stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
-                    int ErrVal = byt_PrinterErrValue.GetInt(0);
-                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterErrorKind = ErrVal;
+                    byte[] errorKindBytes = new byte[4];
+                    MemoryStream errorKindStream = new MemoryStream(payLoad.ToArray());
+                    errorKindStream.Position = 5;
+                    errorKindStream.Read(errorKindBytes, 0, errorKindBytes.Length);
+                    int errorKind = errorKindBytes.GetInt(0);
+                    StateManager.bluetoothDeviceDto.PrinterInfo.PrinterErrorKind = errorKind;
 
                     //Print Time
                     byte printTime = payLoad[4];
@@ -90,7 +89,7 @@ namespace BluetoothLibrary.Service
         /// <summary>
         /// True when bit k of n is set; bit 7 of 0x80 gives true.
         /// </summary>
-        private static bool IsnKthBitSet(int n, int k)
+        private static bool IsBitSet(int n, int k)
         {
             return (n & (1 << k)) >= 1;
         }
@@ -149,7 +148,7 @@ namespace BluetoothLibrary.Service
         {
             try
             {
-                StateManager.bluetoothDeviceDto.FunctionVersionInfo.IsPrintFunctionAvailable = (response[0] & 0x01) == 0x01 ? true : false;
+                StateManager.bluetoothDeviceDto.FunctionVersionInfo.IsPrintFunctionAvailable = (response[0] & 0x01) == 0x01;
                 StateManager.bluetoothDeviceDto.FunctionVersionInfo.DeviceInfoVersion = response[1];
                 StateManager.bluetoothDeviceDto.FunctionVersionInfo.SupportImageInfoVersion = response[2];
                 StateManager.bluetoothDeviceDto.FunctionVersionInfo.BatteryInfoVersion = response[3];
@@ -241,15 +240,14 @@ namespace BluetoothLibrary.Service
         /// </summary>
         public static void GetPrinterOperationHistory(List<byte> response)
         {
-            byte[] byt_PrinterErrValue = new byte[4];
-            int startPos = 0;
-            MemoryStream stream_PrintRes = new MemoryStream(response.ToArray());
+            byte[] countBytes = new byte[4];
+            MemoryStream countStream = new MemoryStream(response.ToArray());
             // First position is from where we want to start reading 
-            stream_PrintRes.Position = 1;
+            countStream.Position = 1;
             // Read from 1st position upto 4th position, save it in matching byte array
-            stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
-            int ErrVal = byt_PrinterErrValue.GetInt(startPos);
-            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfSuccessfulPrint = ErrVal;
+            countStream.Read(countBytes, 0, countBytes.Length);
+            int count = countBytes.GetInt(0);
+            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfSuccessfulPrint = count;
             RalvaVo.Debug($"SuccessPrintsCount : {StateManager.bluetoothDeviceDto?.PrinterInfo?.TotalNumberOfSuccessfulPrint}", nameof(GetPrinterOperationHistory));
         }
 
@@ -258,13 +256,12 @@ namespace BluetoothLibrary.Service
         /// </summary>
         public static void GetTotalPrintAttempts(List<byte> response)
         {
-            byte[] byt_PrinterErrValue = new byte[4];
-            int startPos = 0;
-            MemoryStream stream_PrintRes = new MemoryStream(response.ToArray());
-            stream_PrintRes.Position = 1;
-            stream_PrintRes.Read(byt_PrinterErrValue, 0, byt_PrinterErrValue.Length);
-            int ErrVal = byt_PrinterErrValue.GetInt(startPos);
-            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfPrintAttempts = ErrVal;
+            byte[] countBytes = new byte[4];
+            MemoryStream countStream = new MemoryStream(response.ToArray());
+            countStream.Position = 1;
+            countStream.Read(countBytes, 0, countBytes.Length);
+            int count = countBytes.GetInt(0);
+            StateManager.bluetoothDeviceDto.PrinterInfo.TotalNumberOfPrintAttempts = count;
             RalvaVo.Debug($"TotalPrintAttempts : {StateManager.bluetoothDeviceDto?.PrinterInfo?.TotalNumberOfPrintAttempts}", nameof(GetTotalPrintAttempts));
         }
 

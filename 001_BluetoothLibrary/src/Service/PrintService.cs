@@ -972,9 +972,9 @@ namespace BluetoothLibrary.Service
                         break;
 
                     default:
-                        PrintResponseDto erroeResponse = new PrintResponseDto() { Error = "Invalid print request.", ErrorFlag = true };
-                        RalvaVo.Error(erroeResponse, methodName: "ProcessPrintTask");
-                        _printImageResponse(erroeResponse);
+                        PrintResponseDto errorResponse = new PrintResponseDto() { Error = "Invalid print request.", ErrorFlag = true };
+                        RalvaVo.Error(errorResponse, methodName: "ProcessPrintTask");
+                        _printImageResponse(errorResponse);
                         break;
                 }
             }

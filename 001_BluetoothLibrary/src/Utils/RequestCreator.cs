@@ -21,23 +21,23 @@ namespace BluetoothLibrary.Utils
                 var requestPacket = new List<byte> { ClientToServer[0], ClientToServer[1] };
                 // The length counts the header, length, codes and checksum, so an empty payload
                 // gives 7 and a 3-byte payload gives 10.
-                var lenghtOfRequestPacket = 7; // 7 is the general command format lenght
+                var lengthOfRequestPacket = 7; // 7 is the general command format length
                 if (payload != null)
                 {
-                    lenghtOfRequestPacket += payload.Length;
+                    lengthOfRequestPacket += payload.Length;
                 }
 
                 var stream = new MemoryStream();
 
                 // Only the low 16 bits of the length are written, so payloads above 65528 bytes
                 // wrap.
-                WriteShort(stream, lenghtOfRequestPacket);
+                WriteShort(stream, lengthOfRequestPacket);
 
                 stream.Flush();
-                var ReqPckLenght = stream.ToArray();
-                foreach (var reqLen in ReqPckLenght)
+                var lengthBytes = stream.ToArray();
+                foreach (var lengthByte in lengthBytes)
                 {
-                    requestPacket.Add(reqLen); // 3rd & 4th byte is the Request Packet length
+                    requestPacket.Add(lengthByte); // 3rd & 4th byte is the Request Packet length
                 }
 
                 requestPacket.Add((byte)sidModeCode);

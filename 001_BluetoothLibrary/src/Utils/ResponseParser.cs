@@ -28,13 +28,13 @@ namespace BluetoothLibrary.Utils
         /// and the final byte. A 10-byte reply yields bytes 7 and 8. A reply shorter than 8 bytes
         /// throws.
         /// </summary>
-        public static byte[] GetPayLoad(byte[] _response)
+        public static byte[] GetPayLoad(byte[] response)
         {
             const int iStart = 7;
-            int iLength = _response.Length - 2;
+            int iLength = response.Length - 2;
 
             var tempBytes = new byte[(iLength - iStart) + 1];
-            Array.Copy(_response, iStart, tempBytes, 0, (iLength - iStart) + 1);
+            Array.Copy(response, iStart, tempBytes, 0, (iLength - iStart) + 1);
 
             return tempBytes;
         }
