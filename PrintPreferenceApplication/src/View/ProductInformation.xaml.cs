@@ -64,7 +64,7 @@ public partial class ProductInformation : ProductInformationViewBase
 
         this.BindCommand(
                 ViewModel,
-                vm => vm.OssInfomationDisplayCommand,
+                vm => vm.OssInformationDisplayCommand,
                 view => view.OssInformationBtn
             ).DisposeWith(disposableRegistration);
     }

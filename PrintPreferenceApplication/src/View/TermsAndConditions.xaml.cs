@@ -36,8 +36,8 @@ namespace PrintPreferenceApplication.View
                .DisposeWith(disposableRegistration);
 
                 this.BindCommand(ViewModel,
-               vm => vm.ViewPrivacyPlicyCommand,
-               view => view.ViewPrivacyPlicyBtn)
+               vm => vm.ViewPrivacyPolicyCommand,
+               view => view.ViewPrivacyPolicyBtn)
                .DisposeWith(disposableRegistration);
 
                 // The log preference is the selected position in PrivacyPolicyPair, so the list

@@ -20,7 +20,7 @@ namespace PrintPreferenceApplication.ViewModel
         private Window _parentWindow { get; set; }
 
         public ReactiveCommand<string, Unit> OpenLinkCommand { get; }
-        public ReactiveCommand<Unit, Unit> OssInfomationDisplayCommand { get; }
+        public ReactiveCommand<Unit, Unit> OssInformationDisplayCommand { get; }
         private IUnityContainer _container = ContainerAccessor.GetContainer();
         private IPrintService _printService;
 
@@ -31,7 +31,7 @@ namespace PrintPreferenceApplication.ViewModel
         {
             Logger.RalvaVo.Debug("ProductInformationViewModel loaded..");
             _printService = _container.Resolve<IPrintService>();
-            OssInfomationDisplayCommand = ReactiveCommand.Create(DisplayOssInformation);
+            OssInformationDisplayCommand = ReactiveCommand.Create(DisplayOssInformation);
             OpenLinkCommand = ReactiveCommand.Create<string>(url =>
             {
                 OpenLink(url);

@@ -55,7 +55,7 @@ namespace PrintPreferenceApplication.ViewModel
 
         public ReactiveCommand<Unit, Unit> ViewTermsConditionsCommand { get; }
 
-        public ReactiveCommand<Unit, Unit> ViewPrivacyPlicyCommand { get; }
+        public ReactiveCommand<Unit, Unit> ViewPrivacyPolicyCommand { get; }
 
         public TermsAndConditionsViewModel()
         {
@@ -74,7 +74,7 @@ namespace PrintPreferenceApplication.ViewModel
                 termsOfUse.TermsOfUseText.Text = ResourceLoader.GetStringResource("TermsOfUseText");
                 ShowPopUp(termsOfUse);
             });
-            ViewPrivacyPlicyCommand = ReactiveCommand.Create(() => ShowPopUp(new PrivacyPolicyPopUp()));
+            ViewPrivacyPolicyCommand = ReactiveCommand.Create(() => ShowPopUp(new PrivacyPolicyPopUp()));
             ShowLogCollectionChoice();
         }
 
