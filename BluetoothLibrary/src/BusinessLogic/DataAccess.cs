@@ -144,28 +144,28 @@ namespace BluetoothLibrary.BusinessLogic
                 {
                     case DeviceInformationPayLoad.ManufactureName:
                         //Process and assign the response to variables.
-                        StateManager.bluetoothDeviceDto.Version.ManufacturerName = DeviceInfoService.ProcessDeviceInformtion(responsePayLoad.ToArray());
+                        StateManager.bluetoothDeviceDto.Version.ManufacturerName = DeviceInfoService.ProcessDeviceInformation(responsePayLoad.ToArray());
                         //Send the next device information request
                         SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.ModelName);
                         break;
 
                     case DeviceInformationPayLoad.ModelName:
-                        StateManager.bluetoothDeviceDto.Version.ModelName = DeviceInfoService.ProcessDeviceInformtion(responsePayLoad.ToArray());
+                        StateManager.bluetoothDeviceDto.Version.ModelName = DeviceInfoService.ProcessDeviceInformation(responsePayLoad.ToArray());
                         SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.SerialNo);
                         break;
 
                     case DeviceInformationPayLoad.SerialNo:
-                        StateManager.bluetoothDeviceDto.Version.SerialNumber = DeviceInfoService.ProcessDeviceInformtion(responsePayLoad.ToArray());
+                        StateManager.bluetoothDeviceDto.Version.SerialNumber = DeviceInfoService.ProcessDeviceInformation(responsePayLoad.ToArray());
                         SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.HWRevision);
                         break;
 
                     case DeviceInformationPayLoad.HWRevision:
-                        StateManager.bluetoothDeviceDto.Version.HWRevision = DeviceInfoService.ProcessDeviceInformtion(responsePayLoad.ToArray());
+                        StateManager.bluetoothDeviceDto.Version.HWRevision = DeviceInfoService.ProcessDeviceInformation(responsePayLoad.ToArray());
                         SendDeviceInformationAcquisitionRequest(DeviceInformationPayLoad.FWRevision);
                         break;
 
                     case DeviceInformationPayLoad.FWRevision:
-                        StateManager.bluetoothDeviceDto.Version.FWRevision = DeviceInfoService.ProcessDeviceInformtion(responsePayLoad.ToArray());
+                        StateManager.bluetoothDeviceDto.Version.FWRevision = DeviceInfoService.ProcessDeviceInformation(responsePayLoad.ToArray());
 
                         // Once device information is complete, the support information sequence
                         // starts with printer support.

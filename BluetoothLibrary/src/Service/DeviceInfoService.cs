@@ -16,7 +16,7 @@ namespace BluetoothLibrary.Service
         /// <summary>
         /// Skips the first two payload bytes and decodes the rest as text.
         /// </summary>
-        public static string ProcessDeviceInformtion(byte[] payLoad)
+        public static string ProcessDeviceInformation(byte[] payLoad)
         {
             var modelNameStream = new MemoryStream(payLoad);
             modelNameStream.Position = 2;
