@@ -136,17 +136,17 @@ namespace TelneVik.Tasks
                 throw new ArgumentException("Payload too short for printer info");
 
             // Parse first byte (bit 0-3: film remaining, bit 4-6: battery, bit 7: charge flag)
-            byte data1 = payload[1];
-            byte data2 = payload[2];
+            byte filmAndBattery = payload[1];
+            byte statusFlags = payload[2];
             // Film count fits in 4 bits, so it ranges 0..15.
-            FetchedInfo.FilmRemaining = data1 & 0x0f; // bit 0-3
+            FetchedInfo.FilmRemaining = filmAndBattery & 0x0f; // bit 0-3
             // Battery is a 3-bit level from 0..7, not a percentage.
-            FetchedInfo.BatteryRemaining = (data1 >> 4) & 0x07; // bit 4-6
-            FetchedInfo.ChargeFlag = (data1 & 0x80) != 0; // bit 7
-            FetchedInfo.BackCoverOpen = (data2 & 0x01) != 0; // bit 0
-            FetchedInfo.PrinterOperationFlag = (data2 & 0x02) != 0; // bit 1
-            FetchedInfo.PrinterErrorFlag = (data2 & 0x04) != 0; // bit 2
-            FetchedInfo.PrinterOperationInfo = (data2 >> 4) & 0x0F; // bit 4-7
+            FetchedInfo.BatteryRemaining = (filmAndBattery >> 4) & 0x07; // bit 4-6
+            FetchedInfo.ChargeFlag = (filmAndBattery & 0x80) != 0; // bit 7
+            FetchedInfo.BackCoverOpen = (statusFlags & 0x01) != 0; // bit 0
+            FetchedInfo.PrinterOperationFlag = (statusFlags & 0x02) != 0; // bit 1
+            FetchedInfo.PrinterErrorFlag = (statusFlags & 0x04) != 0; // bit 2
+            FetchedInfo.PrinterOperationInfo = (statusFlags >> 4) & 0x0F; // bit 4-7
             FetchedInfo.PrinterExitResult = payload[3];
             FetchedInfo.PrintTime = payload[4];
             // Big-endian error word. For example, bytes 00 00 00 41 give 0x41, which maps to
